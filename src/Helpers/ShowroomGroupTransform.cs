@@ -1,5 +1,6 @@
 using System.Windows;
 using BRIREREL.Models.Showroom;
+using BRIREREL.Services;
 
 namespace BRIREREL.Helpers;
 

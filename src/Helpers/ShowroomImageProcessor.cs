@@ -7,14 +7,6 @@ namespace BRIREREL.Helpers;
 /// <summary>A decoded, re-encoded picture ready to store in a Showroom project.</summary>
 public sealed record ProcessedImage(byte[] Bytes, string Extension, string Hash, int WidthPx, int HeightPx);
 
-/// <summary>A picture the Showroom could not use, carrying a message fit to show directly.</summary>
-public class ShowroomImageException : Exception
-{
-    public ShowroomImageException(string message, Exception? inner = null) : base(message, inner)
-    {
-    }
-}
-
 /// <summary>
 /// Turns a picture the user dropped or imported into bytes the Showroom can
 /// draw. Every failure surfaces as a <see cref="ShowroomImageException" />,

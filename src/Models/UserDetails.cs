@@ -6,15 +6,6 @@ using System.Text.Json;
 namespace BRIREREL.Models;
 
 /// <summary>
-/// A user-defined link button shown on the Home page.
-/// </summary>
-public class CustomButton
-{
-    public string Label { get; set; } = "";
-    public string Url   { get; set; } = "";
-}
-
-/// <summary>
 /// The account record. It is always key 1. JsonData holds the raw account JSON, and the
 /// [BsonIgnore] properties below re-read it on every access.
 /// </summary>

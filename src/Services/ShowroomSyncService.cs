@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using BRIREREL.Models.Showroom;
+using BRIREREL.Helpers;
 using System.Text.Json;
 
 namespace BRIREREL.Services;

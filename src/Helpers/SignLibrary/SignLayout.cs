@@ -376,9 +376,3 @@ public static class SignLayout
 
     private sealed record Palette(string Background, string Border, string Text, string Ring, string Symbol, string? Panel, string Triangle, string TriangleInner);
 }
-
-/// <summary>
-/// A sign pictogram: one path with its view box, 100 units square unless
-/// given otherwise.
-/// </summary>
-public sealed record SignSymbol(string Data, double ViewWidth = 100, double ViewHeight = 100);
