@@ -780,7 +780,7 @@ namespace BRIREREL
             {
                 Log("Showroom sync: " + error, "Warning");
             }
-            if (result.Outcome != ShowroomSyncOutcome.Completed)
+            if (result.Outcome != ShowroomSyncOutcome.Synced)
             {
                 Log("Showroom sync did not complete (" + result.Outcome + "): " + result.Message, "Warning");
             }
