@@ -10,6 +10,16 @@ public enum ShowroomApiErrorKind
     Network,
     BadResponse,
     Conflict,
+    Unauthorized,
+    Disabled,
+    NotFound,
+    Unsupported,
+    QuotaExceeded,
+    UploadRejected,
+    Validation,
+    StorageUnavailable,
+    Offline,
+    Server,
 }
 
 /// <summary>
