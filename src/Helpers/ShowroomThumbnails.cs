@@ -59,7 +59,7 @@ namespace BRIREREL.Helpers
             // 200 mm design gives scale = 320 / 400 = 0.8.
             double longest = Math.Max(1, Math.Max(doc.WidthMm, doc.HeightMm));
             double scale = LongestSidePx / longest;
-            RenderTargetBitmap bitmap = ShowroomRenderer.RenderToBitmap(doc, scale, images);
+            RenderTargetBitmap bitmap = ShowroomRenderer.RenderToBitmap(doc, scale * 25.4, images);
             // The bitmap is frozen before it is saved or returned, so it can be handed across
             // threads.
             bitmap.Freeze();
