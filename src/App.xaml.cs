@@ -230,7 +230,7 @@ namespace BRIREREL
                 }
 
                 // If we get here, general internet works. Now test the API server specifically.
-                string baseUrl = "https://portal.vendor.example";
+                string baseUrl = Configuration["ApiSettings:BaseUrl"] ?? "https://portal.vendor.example";
                 if (string.IsNullOrEmpty(baseUrl))
                 {
                     System.Windows.MessageBox.Show("The application is not configured correctly. The server address is missing.\n\nPlease contact your software supplier for assistance.", "Configuration Error", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
@@ -436,7 +436,7 @@ namespace BRIREREL
         /// <returns>True if token is valid, false otherwise</returns>
         private bool VerifyTokenWithServer(string token)
         {
-            string baseUrl = "https://portal.vendor.example";
+            string baseUrl = Configuration["ApiSettings:BaseUrl"] ?? "https://portal.vendor.example";
             if (string.IsNullOrEmpty(baseUrl))
             {
                 return false;
@@ -661,7 +661,7 @@ namespace BRIREREL
         /// <returns>True if authentication successful, false otherwise</returns>
         private bool APILogin(UserCredential creds)
         {
-            string baseUrl = "https://portal.vendor.example";
+            string baseUrl = Configuration["ApiSettings:BaseUrl"] ?? "https://portal.vendor.example";
             if (string.IsNullOrEmpty(baseUrl))
             {
                 MessageBox.Show("API URL not configured. Please check appsettings.json", "Configuration Error");

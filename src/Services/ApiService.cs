@@ -33,7 +33,7 @@ namespace BRIREREL.Services
             _configuration = App.Configuration;
             _db = new DatabaseService();
 
-            _apiUrl = "https://portal.vendor.example";
+            _apiUrl = _configuration["ApiSettings:BaseUrl"] ?? "https://portal.vendor.example";
 
             _httpClient = new HttpClient();
             ConfigureHttpClient();

@@ -39,7 +39,7 @@ public class RegistrationCheckService
         try
         {
             // API base URL
-            string? baseApiUrl = "https://portal.example";
+            string? baseApiUrl = _configuration["ApiSettings:BaseUrl"] ?? "https://portal.example";
             if (string.IsNullOrEmpty(baseApiUrl))
             {
                 return new RegistrationCheckResult

@@ -39,7 +39,7 @@ public sealed class ShowroomApiClient : IDisposable
     public const long MaxDownloadBytes = 40L * 1024 * 1024;
 
     public ShowroomApiClient()
-        : this(new DatabaseService(), "https://portal.showroom.example", null)
+        : this(new DatabaseService(), App.Configuration["ApiSettings:BaseUrl"] ?? "https://portal.showroom.example", null)
     {
     }
 
