@@ -219,13 +219,11 @@ namespace BRIREREL
             };
             
             messageGrid.Children.Add(messageText);
-            // WPF throws if Items is changed while ItemsSource is set, so the binding is cleared
-            // first. The message Grid then becomes the only item in the list. It has no Template
-            // property holding a RegistrationPlateTemplate, so selecting it leaves Load and Delete
-            // disabled.
-            TemplateListBox.ItemsSource = null;
-            TemplateListBox.Items.Clear();
-            TemplateListBox.Items.Add(messageGrid);
+            // The message Grid goes in through ItemsSource, as the template rows do, because WPF
+            // refuses a later ItemsSource while Items holds directly added items. It is then the
+            // only item in the list. It has no Template property holding a
+            // RegistrationPlateTemplate, so selecting it leaves Load and Delete disabled.
+            TemplateListBox.ItemsSource = new[] { messageGrid };
         }
 
         private void ApplyFilter(string filterText)
@@ -293,11 +291,8 @@ namespace BRIREREL
                     };
                     
                     messageGrid.Children.Add(messageText);
-                    // ItemsSource must be null before adding the message item, as in
-                    // ShowNoTemplatesMessage.
-                    TemplateListBox.ItemsSource = null;
-                    TemplateListBox.Items.Clear();
-                    TemplateListBox.Items.Add(messageGrid);
+                    // The message goes in through ItemsSource, as in ShowNoTemplatesMessage.
+                    TemplateListBox.ItemsSource = new[] { messageGrid };
                 }
             }
         }

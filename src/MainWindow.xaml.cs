@@ -2093,7 +2093,7 @@ namespace BRIREREL
             bool initialItalic = _frontPlate.DealerNameFontItalic;
             string initialColour = _frontPlate.DealerNameColour;
 
-            FontPickerWindow fontDialog = new FontPickerWindow(_frontPlate, isDealerName: true);
+            FontPickerWindow fontDialog = new FontPickerWindow(_frontPlate, isForDealerName: true);
             fontDialog.Owner = this;
             fontDialog.Title = "Dealer Name Font";
 
@@ -2184,7 +2184,7 @@ namespace BRIREREL
             bool initialItalic = _frontPlate.PostCodeFontItalic;
             string initialColour = _frontPlate.PostCodeColour;
 
-            FontPickerWindow fontDialog = new FontPickerWindow(_frontPlate, isDealerName: false);
+            FontPickerWindow fontDialog = new FontPickerWindow(_frontPlate, isForDealerName: false);
             fontDialog.Owner = this;
             fontDialog.Title = "Postcode Font";
 

@@ -239,6 +239,9 @@ namespace BRIREREL
                     return;
                 }
 
+                // A pick left from overwrite mode must not turn this new pair into an overwrite.
+                SelectedExistingTemplate = null;
+
                 // Check if a template with this name already exists
                 var nameExists = _existingTemplates?.Any(t =>
                     t.Name.Equals(templateName, StringComparison.OrdinalIgnoreCase)) == true;
