@@ -1137,6 +1137,27 @@ namespace BRIREREL
         }
         
         /// <summary>
+        /// Identifies this PC to the portal, which counts seats by it (machine_hash), so it must
+        /// stay the same across runs, reinstalls and updates: a hash of Windows' MachineGuid, or of
+        /// the machine name when the registry cannot be read. Never throws, because two callers
+        /// use it outside their try blocks.
+        /// </summary>
+        private static string GetMachineFingerprint()
+        {
+            string id = Environment.MachineName;
+            try
+            {
+                // The 64-bit view, because a 32-bit process would otherwise read a redirected key
+                // without the value.
+                using var hklm = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry64);
+                using var key = hklm.OpenSubKey(@"SOFTWARE\Microsoft\Cryptography");
+                if (key?.GetValue("MachineGuid") is string guid && guid.Length > 0) id = guid;
+            }
+            catch { }
+            return Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(id)));
+        }
+
+        /// <summary>
         /// Checks if an error message indicates a network connectivity issue
         /// </summary>
         private bool IsNetworkError(string? errorMessage)
