@@ -1,2 +1,0 @@
-namespace BRIREREL.Helpers { public enum ShowroomPreviewTone {} }
-namespace BRIREREL.Controls { public interface IShowroomClipboard {} }
