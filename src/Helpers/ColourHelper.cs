@@ -1,5 +1,4 @@
 using System.Drawing;
-using PdfSharp.Drawing;
 using WpfBrush = System.Windows.Media.SolidColorBrush;
 using WpfBrushes = System.Windows.Media.Brushes;
 using WpfColor = System.Windows.Media.Color;
@@ -14,14 +13,8 @@ namespace BRIREREL.Helpers
     /// Conversions are deliberately forgiving: a bad string degrades to black
     /// rather than failing a render mid-print.
     /// </summary>
-    public static class ColourHelper
+    public static partial class ColourHelper
     {
-        /// <summary>
-        /// This fallback is substituted for null or whitespace before parsing, so those inputs
-        /// never reach the catch.
-        /// </summary>
-        private const string DefaultHex = "#000000";
-
         /// <summary>
         /// WPF brush for the on-screen preview canvas.
         /// </summary>
@@ -60,29 +53,6 @@ namespace BRIREREL.Helpers
             catch
             {
                 return Color.Black;
-            }
-        }
-
-        /// <summary>
-        /// PdfSharp colour for the PDF-export pipeline. GDI+'s ColorTranslator is
-        /// reused for parsing; the alpha channel is dropped.
-        /// </summary>
-        /// <param name="hex">"#RRGGBB" (or ARGB) designer colour; null/empty
-        /// and malformed values fall back to black.</param>
-        /// <returns>The parsed <see cref="XColor"/>, or <see cref="XColors.Black"/>
-        /// when translation throws.</returns>
-        public static XColor ToXColor(string hex)
-        {
-            try
-            {
-                var c = ColorTranslator.FromHtml(string.IsNullOrWhiteSpace(hex) ? DefaultHex : hex);
-                // XColor is built from RGB only. A half-transparent "#AARRGGBB" colour therefore
-                // exports opaque, while the preview and the raster keep its alpha.
-                return XColor.FromArgb(c.R, c.G, c.B);
-            }
-            catch
-            {
-                return XColors.Black;
             }
         }
     }
