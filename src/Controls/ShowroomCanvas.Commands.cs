@@ -207,7 +207,7 @@ public sealed partial class ShowroomCanvas
 
     /// <summary>
     /// Takes a press on a crop handle, or outside the picture while cropping (which ends crop mode),
-    /// or on a visible, unlocked guide. A press inside the picture is left to the normal handling.
+    /// or on a visible, unlocked guide with the Select tool. A press inside the picture is not taken.
     /// </summary>
     private bool GuideOrCropMouseDown(Point mm, MouseButtonEventArgs e)
     {
@@ -225,7 +225,8 @@ public sealed partial class ShowroomCanvas
         }
         else
         {
-            if (GuidesLocked || GuideAt(mm) is not { } guide) return false;
+            // A drawing tool starts its shape on a guide rather than moving the guide.
+            if (GuidesLocked || Tool != ShowroomTool.Select || GuideAt(mm) is not { } guide) return false;
             (_dragGuide, _dragGuideFromMm) = (guide, guide.Mm);
         }
         CaptureMouse();
