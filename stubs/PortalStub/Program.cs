@@ -267,7 +267,7 @@ public static class Program
     private static IResult Invalid(string message) =>
         Results.Json(new { error = "validation_failed", message }, statusCode: 422);
 
-    private static bool IsSha(string? s) => s is { Length: 64 } && s.All(ch => char.IsAsciiHexDigitLower(ch) || char.IsAsciiDigit(ch));
+    private static bool IsSha(string? s) => s is { Length: 64 } && s.All(char.IsAsciiHexDigitLower);
 
     /// <summary>True when <paramref name="o"/> is an object whose <paramref name="name"/> has the given kind.</summary>
     private static bool Prop(JsonElement o, string name, JsonValueKind kind, out JsonElement value)
