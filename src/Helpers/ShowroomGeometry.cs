@@ -72,6 +72,10 @@ public static class ShowroomGeometry
         // The point is turned back into the element's unrotated frame, so every case below tests
         // against the plain box.
         var local = Rotate(world, Centre(e), -e.RotationDeg);
+        // The renderer mirrors about the centre inside the rotated frame, so the point is mirrored
+        // back the same way: a mirrored line or arrow is hit where it is drawn.
+        if (e.MirrorX) local.X = 2 * Centre(e).X - local.X;
+        if (e.MirrorY) local.Y = 2 * Centre(e).Y - local.Y;
         var box = Box(e);
 
         switch (e)

@@ -16,6 +16,6 @@ public sealed class ShowroomRenderOptions
     /// </summary>
     public double DevicePixelsPerMm { get; init; }
 
-    /// <summary>Elements not worth drawing at this size. Null draws everything found in the page.</summary>
+    /// <summary>Elements to leave out of this drawing, such as the text under the canvas's inline editor. Null draws everything.</summary>
     public Func<ShowroomElement, bool>? Skip { get; init; }
 }
