@@ -565,6 +565,8 @@ public sealed partial class ShowroomCanvas : FrameworkElement
     {
         base.OnLostMouseCapture(e);
         if (_drag != DragKind.None) EndDrag();
+        // A guide or crop-handle drag ends too, so IsInteracting does not stay true.
+        if (_guideOrCropDragging) GuideOrCropMouseUp(_lastMm);
     }
 
     private void EndDrag()
