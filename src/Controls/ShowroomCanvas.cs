@@ -867,7 +867,7 @@ public sealed class ShowroomCanvas : FrameworkElement
         return new PathGeometry(new[] { figure });
     }
 
-    // ----- guide and crop drags (the mouse handlers ask these first)------------------------------------
+    // ----- guide and crop drags (the mouse handlers ask these first) ---------------------
 
     /// <summary>
     /// Takes a press on a crop handle, or outside the picture while cropping (which ends crop mode),
