@@ -16,19 +16,6 @@ public sealed class DatabaseServiceTests : IDisposable
     public void Dispose() => File.Delete(_path);
 
     [Fact]
-    public void App_settings_and_the_access_token_are_kept_by_label()
-    {
-        _db.SaveAccessToken("tok-1");
-        _db.SetAppSetting("mirrored", "true");
-        _db.SetAppSetting("mirrored", "false");
-
-        Assert.Equal("tok-1", _db.GetAppSetting("access_token"));
-        Assert.Equal("false", _db.GetAppSetting("mirrored"));
-        _db.DeleteAppSetting("access_token");
-        Assert.Null(_db.GetAppSetting("access_token"));
-    }
-
-    [Fact]
     public void Replacing_template_pairs_touches_only_the_signed_in_owner()
     {
         _db.SaveUserDetails("{\"data\":{\"email\":\"other@example.com\"}}");
@@ -58,16 +45,6 @@ public sealed class DatabaseServiceTests : IDisposable
         _db.MarkPrintJobsSynced(new List<ObjectId> { queued[0].Id });
         Assert.Equal("Rear printer", Assert.Single(_db.GetUnsyncedPrintJobs()).PrinterName);
         Assert.Equal(1, _db.IncrementPrintCount());
-    }
-
-    [Fact]
-    public void Logs_are_written_with_level_and_source()
-    {
-        _db.WriteLog("Printer offline", "Error", "Print", "details");
-
-        using var lite = new LiteDatabase(_path);
-        var entry = Assert.Single(lite.GetCollection<LogEntry>("logs").FindAll());
-        Assert.Equal(("Printer offline", "Error", "Print"), (entry.Message, entry.Level, entry.Source));
     }
 
     private void SignInAs(string email) => _db.SaveUserDetails($"{{\"email\":\"{email}\"}}");

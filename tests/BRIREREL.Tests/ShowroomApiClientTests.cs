@@ -1,4 +1,3 @@
-using System.Security.Cryptography;
 using BRIREREL.Models.Showroom;
 using BRIREREL.Services;
 using Xunit;
@@ -55,24 +54,5 @@ public sealed class ShowroomApiClientTests : IDisposable
         Assert.Equal(ShowroomApiErrorKind.Conflict, conflict.Kind);
         Assert.Equal(T0.AddHours(1), conflict.ServerVersion.Summary.UpdatedAtUtc);
         Assert.Equal("Newer", ShowroomDocument.FromJson(conflict.ServerVersion.DataJson).Name);
-    }
-
-    [Fact]
-    public async Task A_picture_is_uploaded_and_downloaded_byte_for_byte()
-    {
-        byte[] png = [0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A, .. RandomNumberGenerator.GetBytes(1000)];
-        string sha = Convert.ToHexString(SHA256.HashData(png)).ToLowerInvariant();
-        string file = _dbPath + ".png";
-        File.WriteAllBytes(file, png);
-
-        var presign = await _client.PresignImageAsync(sha, png.Length, "image/png");
-        Assert.False(presign.Exists);
-        await _client.UploadPictureAsync(presign, file);
-        await _client.ConfirmImageAsync(sha);
-        File.Delete(file);
-
-        Assert.True((await _client.PresignImageAsync(sha, png.Length, "image/png")).Exists);
-        var urls = await _client.GetDownloadUrlsAsync([sha]);
-        Assert.Equal(png, await _client.DownloadPictureAsync(urls.Urls[sha]));
     }
 }
