@@ -31,6 +31,9 @@ public sealed class ShowroomCanvas : FrameworkElement
     /// plate at 800 % would otherwise be over 150,000 pixels wide.</summary>
     private const double MaxTonePixels = 4096;
 
+    /// <summary>How far a duplicate or a paste lands from its original, so it can be seen, mm.</summary>
+    private const double CopyOffsetMm = 5;
+
     private enum DragKind { None, Move, Handle, Rotate, Marquee, Draw, Pan }
 
     /// <summary>The resize handles as -1/0/1 steps across the frame, corners first; (0, 0) stands for the rotate knob.</summary>
@@ -40,6 +43,12 @@ public sealed class ShowroomCanvas : FrameworkElement
     private static readonly Brush MarqueeBrush = Frozen(new SolidColorBrush(Color.FromArgb(40, 37, 99, 235)));
     private static readonly Pen AccentPen = Frozen(new Pen(AccentBrush, 1));
     private static readonly Pen PlatePen = Frozen(new Pen(Brushes.Gray, 1));
+    private static readonly Pen GuidePen = Frozen(new Pen(new SolidColorBrush(Color.FromRgb(0, 170, 220)), 1));
+    private static readonly Pen CropPen = Frozen(new Pen(AccentBrush, 1.5));
+    private static readonly Pen CropGhostPen = Frozen(new Pen(CropPen.Brush, 1) { DashStyle = DashStyles.Dash });
+    private static readonly Brush CropGhostFill = MarqueeBrush;
+
+    private readonly IShowroomClipboard _clipboard = new WindowsShowroomClipboard();
 
     private ShowroomDocument? _document;
     private readonly List<ShowroomElement> _selection = new();
@@ -62,6 +71,18 @@ public sealed class ShowroomCanvas : FrameworkElement
     private List<(ShowroomElement Element, ElementSnapshot Start)> _dragged = new();
     private ShowroomElement? _drawn;
 
+    /// <summary>True while the canvas holds the mouse for a guide or crop-handle drag.</summary>
+    private bool _guideOrCropDragging;
+
+    private bool _guidesVisible = true;
+    private ShowroomGuide? _dragGuide;
+    private double _dragGuideFromMm;
+
+    /// <summary>The picture in crop mode, or null when not cropping.</summary>
+    private ImageElement? _cropImage;
+    private int _cropHandleX, _cropHandleY;
+    private (double, double, double, double) _cropBefore;
+
     public ShowroomCanvas()
     {
         // Pictures dropped from Explorer are taken in OnDrop.
@@ -79,6 +100,9 @@ public sealed class ShowroomCanvas : FrameworkElement
     /// <summary>A middle-button drag: the pointer's travel since the last report, DIPs.</summary>
     public event EventHandler<Vector>? PanRequested;
     public event EventHandler<TextElement>? TextEditRequested;
+    public event EventHandler? CropModeChanged;
+    public event EventHandler<ImagesRequestedEventArgs>? ImagesRequested;
+    public event EventHandler<string>? LimitReached;
 
     // ----- state ---------------------------------------------------------------------
 
@@ -559,7 +583,7 @@ public sealed class ShowroomCanvas : FrameworkElement
     {
         base.OnMouseUp(e);
         if (e.ChangedButton == MouseButton.Left && GuideOrCropMouseUp(CanvasToPlate(e.GetPosition(this)))) return;
-        if (_drag != DragKind.None && (e.ChangedButton == MouseButton.Middle) == (_drag == DragKind.Pan)) EndDrag();
+        if (_drag != DragKind.None && e.ChangedButton == (_drag == DragKind.Pan ? MouseButton.Middle : MouseButton.Left)) EndDrag();
     }
 
     /// <summary>Capture lost mid-drag (another window, a message box) ends the drag as a release would.</summary>
@@ -646,7 +670,7 @@ public sealed class ShowroomCanvas : FrameworkElement
     // ----- keys ------------------------------------------------------------------------
 
     /// <summary>The window binds only Ctrl+S and Ctrl+Tab, and the menus' gestures are labels, so the editing
-    /// keys are taken here; the commands part takes its own first.</summary>
+    /// keys are taken here; HandleCommandKey takes delete, Enter in crop mode and the clipboard keys first.</summary>
     protected override void OnKeyDown(KeyEventArgs e)
     {
         base.OnKeyDown(e);
@@ -669,43 +693,26 @@ public sealed class ShowroomCanvas : FrameworkElement
         e.Handled = true;
     }
 
+    private bool HandleCommandKey(KeyEventArgs e)
+    {
+        bool ctrl = Keyboard.Modifiers == ModifierKeys.Control;
+        switch (e.Key)
+        {
+            case Key.Delete or Key.Back: DeleteSelection(); return true;
+            case Key.Enter when IsCropping: EndCrop(); return true;
+            case Key.C when ctrl: CopySelection(); return true;
+            case Key.X when ctrl: CutSelection(); return true;
+            case Key.V when ctrl: Paste(); return true;
+            case Key.D when ctrl: DuplicateSelection(); return true;
+            default: return false;
+        }
+    }
+
     private static T Frozen<T>(T freezable) where T : Freezable
     {
         freezable.Freeze();
         return freezable;
     }
-
-    // ----- Commands on the selection, adding, guides, crop mode and the clipboard. Every command that
-    // changes the design ends in one Commit, so it is one step of undo. -----
-
-    /// <summary>How far a duplicate or a paste lands from its original, so it can be seen, mm.</summary>
-    private const double CopyOffsetMm = 5;
-
-    private static readonly Pen GuidePen = Frozen(new Pen(new SolidColorBrush(Color.FromRgb(0, 170, 220)), 1));
-    private static readonly Pen CropPen = Frozen(new Pen(new SolidColorBrush(Color.FromRgb(37, 99, 235)), 1.5));
-    private static readonly Pen CropGhostPen = Frozen(new Pen(CropPen.Brush, 1) { DashStyle = DashStyles.Dash });
-    private static readonly Brush CropGhostFill = Frozen(new SolidColorBrush(Color.FromArgb(40, 37, 99, 235)));
-
-    private readonly IShowroomClipboard _clipboard = new WindowsShowroomClipboard();
-
-    /// <summary>For a clipboard other than the system's.</summary>
-    internal ShowroomCanvas(IShowroomClipboard clipboard) : this() => _clipboard = clipboard;
-
-    /// <summary>True while the canvas holds the mouse for a guide or crop-handle drag.</summary>
-    private bool _guideOrCropDragging;
-
-    private bool _guidesVisible = true;
-    private ShowroomGuide? _dragGuide;
-    private double _dragGuideFromMm;
-
-    /// <summary>The picture in crop mode, or null when not cropping.</summary>
-    private ImageElement? _cropImage;
-    private int _cropHandleX, _cropHandleY;
-    private (double, double, double, double) _cropBefore;
-
-    public event EventHandler? CropModeChanged;
-    public event EventHandler<ImagesRequestedEventArgs>? ImagesRequested;
-    public event EventHandler<string>? LimitReached;
 
     // ----- state the menus read ------------------------------------------------------
 
@@ -889,8 +896,8 @@ public sealed class ShowroomCanvas : FrameworkElement
         }
         else
         {
-            // A drawing tool starts its shape on a guide rather than moving the guide.
-            if (GuidesLocked || Tool != ShowroomTool.Select || GuideAt(mm) is not { } guide) return false;
+            // A drawing tool starts its shape on a guide rather than moving the guide; a selection handle on a guide keeps its press.
+            if (GuidesLocked || Tool != ShowroomTool.Select || HandleUnder(mm) != null || GuideAt(mm) is not { } guide) return false;
             (_dragGuide, _dragGuideFromMm) = (guide, guide.Mm);
         }
         CaptureMouse();
@@ -936,24 +943,7 @@ public sealed class ShowroomCanvas : FrameworkElement
         return true;
     }
 
-    // ----- keys ----------------------------------------------------------------------
-
-    private bool HandleCommandKey(KeyEventArgs e)
-    {
-        bool ctrl = Keyboard.Modifiers == ModifierKeys.Control;
-        switch (e.Key)
-        {
-            case Key.Delete or Key.Back: DeleteSelection(); return true;
-            case Key.Enter when IsCropping: EndCrop(); return true;
-            case Key.C when ctrl: CopySelection(); return true;
-            case Key.X when ctrl: CutSelection(); return true;
-            case Key.V when ctrl: Paste(); return true;
-            case Key.D when ctrl: DuplicateSelection(); return true;
-            default: return false;
-        }
-    }
-
-    // ----- commands on the selection -------------------------------------------------
+    // ----- commands on the selection: each that changes the design ends in one Commit, one step of undo -----
 
     /// <summary>The selection in drawing order, back to front, whatever order it was clicked in.</summary>
     private List<ShowroomElement> SelectionInDocumentOrder()
@@ -1231,7 +1221,7 @@ public sealed class ShowroomCanvas : FrameworkElement
     {
         var doc = Document;
         if (doc == null) return;
-        double width = widthPx * 25.4 / 96, height = heightPx * 25.4 / 96;
+        double width = widthPx / DipsPerMm, height = heightPx / DipsPerMm;
         double scale = Math.Min(1, Math.Min(doc.WidthMm / width, doc.HeightMm / height));
         AddCentred(new ImageElement { ImageHash = hash, Name = name }, width * scale, height * scale, centreMm);
     }
