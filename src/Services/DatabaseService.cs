@@ -5,6 +5,7 @@ using LiteDB;
 using BRIREREL.Helpers;
 using System.Text.Json;
 using System.Linq;
+using System.Security.Cryptography;
 using BRIREREL.Models;
 using BRIREREL.Models.Showroom;
 
@@ -332,6 +333,7 @@ namespace BRIREREL.Services
                     new RegistrationPlateTemplate
                     {
                         Name = "Brararia Demo Template",
+                        OwnerEmail = GetCurrentUserEmailInternal(db),
                         DealerName = "Brararia Plates",
                         Postcode = "SW1A 1AA",
                         
@@ -395,9 +397,22 @@ namespace BRIREREL.Services
             ExecuteWithDatabase(db =>
             {
                 var col = db.GetCollection<UserCredential>("credentials");
-                var cred = new UserCredential { Id = 1, Username = username, Password = password };
+                var cred = new UserCredential { Id = 1, Username = username, Password = HashPassword(password) };
                 col.Upsert(cred);
             });
+        }
+
+        /// <summary>
+        /// Only a salted PBKDF2 hash of the password is kept, never the password itself; an empty
+        /// password (a clear) stays empty.
+        /// </summary>
+        private static string HashPassword(string password)
+        {
+            if (string.IsNullOrEmpty(password))
+                return string.Empty;
+            var salt = RandomNumberGenerator.GetBytes(16);
+            var hash = Rfc2898DeriveBytes.Pbkdf2(password, salt, 100_000, HashAlgorithmName.SHA256, 32);
+            return Convert.ToBase64String(salt) + ":" + Convert.ToBase64String(hash);
         }
 
         public List<PlateTemplate> GetAllPlateTemplates()
@@ -434,11 +449,10 @@ namespace BRIREREL.Services
                     // Insert new templates
                     if (newTemplates.Any())
                     {
-                        // The catalogue goes in first. Custom templates are then re-added with Id
-                        // 0 so LiteDB assigns fresh ids that cannot collide with catalogue ids.
-                        // After this a custom template's id differs from its old one, so anything
-                        // stored against the old id, such as printer calibration, no longer
-                        // matches it.
+                        // The catalogue goes in first. Custom templates are then re-added under
+                        // their old ids, so what is stored against them, such as printer
+                        // calibration, still matches; only an id the catalogue now uses gets a
+                        // fresh one from LiteDB.
                         col.InsertBulk(newTemplates);
                     }
                     
@@ -447,9 +461,10 @@ namespace BRIREREL.Services
                     {
                         foreach (var customTemplate in existingCustomTemplates)
                         {
-                            // Reset the ID to let LiteDB assign a new one
+                            // Reset the ID to let LiteDB assign a new one only where the catalogue took it
                             var oldId = customTemplate.Id;
-                            customTemplate.Id = 0;
+                            if (col.FindById(oldId) != null)
+                                customTemplate.Id = 0;
                             col.Insert(customTemplate);
                         }
                     }

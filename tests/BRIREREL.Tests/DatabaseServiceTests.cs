@@ -47,6 +47,31 @@ public sealed class DatabaseServiceTests : IDisposable
         Assert.Equal(1, _db.IncrementPrintCount());
     }
 
+    [Fact]
+    public void A_saved_login_keeps_no_plain_password()
+    {
+        _db.SaveUserCredential("me@example.com", "plates123");
+        var stored = _db.GetUserCredential();
+        Assert.Equal("me@example.com", stored.Username);
+        Assert.DoesNotContain("plates123", stored.Password);
+        Assert.NotEmpty(stored.Password);
+    }
+
+    [Fact]
+    public void A_new_catalogue_keeps_custom_template_ids_and_the_demo_pair_is_the_users()
+    {
+        SignInAs("me@example.com");
+        _db.ReplaceAllPlateTemplates(Enumerable.Range(1, 4).Select(i => new PlateTemplate { Id = i, Name = $"Size {i}" }).ToList());
+        var custom = new PlateTemplate { Name = "Mine" };
+        _db.SaveCustomPlateTemplate(custom);
+
+        _db.ReplaceAllPlateTemplates(new List<PlateTemplate> { new() { Id = 1, Name = "Size 1" } });
+        Assert.Equal(custom.Id, Assert.Single(_db.GetCustomPlateTemplates()).Id);
+
+        _db.SeedRegistrationPlateTemplatesIfMissing();
+        Assert.Equal("Brararia Demo Template", Assert.Single(_db.GetAllRegistrationPlateTemplates()).Name);
+    }
+
     private void SignInAs(string email) => _db.SaveUserDetails($"{{\"email\":\"{email}\"}}");
 
     [Fact]
