@@ -469,8 +469,8 @@ namespace BRIREREL
                                 }
 
                                 // The scan upward stops at firstDarkRow, so lastDarkRow is never
-                                // above it.
-                                for (int row = bitmapHeight - 1; row >= firstDarkRow; row--)
+                                // above it; with no ink it stops at row 0.
+                                for (int row = bitmapHeight - 1; row >= Math.Max(firstDarkRow, 0); row--)
                                 {
                                     int rowStart = row * stride;
                                     for (int col = 0; col < bitmapWidth; col++)

@@ -384,8 +384,10 @@ namespace BRIREREL
                             // confirmation can still show it.
                             _db.DeleteRegistrationPlateTemplate(template.Id);
                             
-                            // Refresh the template list
+                            // Refresh the template list, keeping the search that is still shown
                             LoadTemplates();
+                            if (!string.IsNullOrWhiteSpace(SearchTextBox.Text))
+                                ApplyFilter(SearchTextBox.Text);
                             
                             // Show success message
                             MessageBox.Show(

@@ -550,8 +550,8 @@ namespace BRIREREL
 
                 // Conditionally include BSAU code based on registration plate legality
                 bool isPlateLegal = (plateName == "Front") ? _frontPlateIsLegal : _rearPlateIsLegal;
-                // The marker follows the legality flag from the last render of this plate, not the
-                // issue list shown above.
+                // The marker follows the legality flag from the last render of this plate, which
+                // agrees with the issue list shown above.
                 string bsauCodeForPrint = isPlateLegal ? _bsauCode : "";
 
                 // Print on background thread with calibration offsets and mirroring
@@ -919,8 +919,8 @@ namespace BRIREREL
             // This snapshot is compared with the one taken at load or save to decide whether the
             // pair is modified. The registration number is left out, so typing a registration
             // never marks the pair modified.
-            var frontData = $"F:{frontPlate.HasBorder}|{frontPlate.BorderColour}|{frontPlate.DealerName}|{frontPlate.DealerNameFontName}|{frontPlate.DealerNameFontSize}|{frontPlate.DealerNameColour}|{frontPlate.DealerYPosition}|{frontPlate.PostCodeFontName}|{frontPlate.PostCodeFontSize}|{frontPlate.PostCodeColour}|{frontPlate.PostCodeYPosition}|{frontPlate.Postcode}|{frontPlate.PostCodeTwoLines}|{frontPlate.HasFlag}|{frontPlate.FlagPosition}|{frontPlate.Plate?.Id}|";
-            var rearData = $"R:{rearPlate.HasBorder}|{rearPlate.BorderColour}|{rearPlate.DealerName}|{rearPlate.DealerNameFontName}|{rearPlate.DealerNameFontSize}|{rearPlate.DealerNameColour}|{rearPlate.DealerYPosition}|{rearPlate.PostCodeFontName}|{rearPlate.PostCodeFontSize}|{rearPlate.PostCodeColour}|{rearPlate.PostCodeYPosition}|{rearPlate.Postcode}|{rearPlate.PostCodeTwoLines}|{rearPlate.HasFlag}|{rearPlate.FlagPosition}|{rearPlate.Plate?.Id}";
+            var frontData = $"F:{frontPlate.HasBorder}|{frontPlate.BorderColour}|{frontPlate.DealerName}|{frontPlate.DealerNameFontName}|{frontPlate.DealerNameFontSize}|{frontPlate.DealerNameColour}|{frontPlate.DealerYPosition}|{frontPlate.PostCodeFontName}|{frontPlate.PostCodeFontSize}|{frontPlate.PostCodeColour}|{frontPlate.PostCodeYPosition}|{frontPlate.Postcode}|{frontPlate.PostCodeTwoLines}|{frontPlate.HasFlag}|{frontPlate.FlagPosition}|{frontPlate.Plate?.Id}|{frontPlate.BorderThickness}|{frontPlate.DealerNameFontBold}|{frontPlate.DealerNameFontItalic}|{frontPlate.PostCodeFontBold}|{frontPlate.PostCodeFontItalic}|";
+            var rearData = $"R:{rearPlate.HasBorder}|{rearPlate.BorderColour}|{rearPlate.DealerName}|{rearPlate.DealerNameFontName}|{rearPlate.DealerNameFontSize}|{rearPlate.DealerNameColour}|{rearPlate.DealerYPosition}|{rearPlate.PostCodeFontName}|{rearPlate.PostCodeFontSize}|{rearPlate.PostCodeColour}|{rearPlate.PostCodeYPosition}|{rearPlate.Postcode}|{rearPlate.PostCodeTwoLines}|{rearPlate.HasFlag}|{rearPlate.FlagPosition}|{rearPlate.Plate?.Id}|{rearPlate.BorderThickness}|{rearPlate.DealerNameFontBold}|{rearPlate.DealerNameFontItalic}|{rearPlate.PostCodeFontBold}|{rearPlate.PostCodeFontItalic}";
             return frontData + rearData;
         }
 
@@ -1685,12 +1685,14 @@ namespace BRIREREL
                 bool isLegal = dealerSafe && postcodeSafe && hasDealerName && hasPostcode && hasRegistration;
 
                 // These two flags, set only here, are what printing and export read to decide
-                // whether the BSAU code goes on the plate. They depend on the bottom-text
-                // distances and on the registration, dealer name and postcode being present.
+                // whether the BSAU code goes on the plate. The indicators add the edge, border and
+                // text-height checks on the distances just stored, so an issue there clears them.
+                if (isFrontPlate || isRearPlate)
+                    UpdateDistanceIndicators(plate, isFrontPlate);
                 if (isFrontPlate)
-                    _frontPlateIsLegal = isLegal;
+                    _frontPlateIsLegal = isLegal = isLegal && _frontComplianceIssues.Count == 0;
                 else if (isRearPlate)
-                    _rearPlateIsLegal = isLegal;
+                    _rearPlateIsLegal = isLegal = isLegal && _rearComplianceIssues.Count == 0;
 
                 // BSAU marker only on compliant plates
                 if (!string.IsNullOrWhiteSpace(_bsauCode) && isLegal)
@@ -2867,12 +2869,13 @@ namespace BRIREREL
 
                 // A one-shot timer (Timeout.Infinite period). Its callback runs on a thread-pool
                 // thread, so the lookup is moved onto the dispatcher before it touches any
-                // controls.
+                // controls. The token is this input's own, so newer input still cancels it.
+                var token = _regCheckCancellationTokenSource.Token;
                 _regCheckDebounceTimer = new Timer(async _ =>
                 {
                     await Dispatcher.InvokeAsync(async () =>
                     {
-                        await PerformRegistrationCheck(registrationNumber, _regCheckCancellationTokenSource.Token);
+                        await PerformRegistrationCheck(registrationNumber, token);
                     });
                 }, null, debounceDelayMs, Timeout.Infinite);
             }

@@ -73,7 +73,8 @@ namespace BRIREREL.Helpers
             // PNG is lossless, so the round trip into GDI+ keeps colour and alpha exact.
             var pngEncoder = new PngBitmapEncoder();
             pngEncoder.Frames.Add(BitmapFrame.Create(renderTargetBitmap));
-            using var ms = new MemoryStream();
+            // GDI+ keeps reading a stream-backed bitmap, so the stream stays open for the bitmap's life.
+            var ms = new MemoryStream();
             pngEncoder.Save(ms);
             ms.Position = 0;
             return new Bitmap(ms);

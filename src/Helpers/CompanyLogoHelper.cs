@@ -34,6 +34,9 @@ namespace BRIREREL.Helpers
                 // OnLoad reads the whole file during EndInit and then releases it. The file stays
                 // free for DeleteLogo or a later save.
                 bitmap.CacheOption = BitmapCacheOption.OnLoad;
+                // The same address is loaded again after a new logo is saved over it, so WPF's
+                // image cache is bypassed.
+                bitmap.CreateOptions = BitmapCreateOptions.IgnoreImageCache;
                 bitmap.UriSource = new Uri(logoPath, UriKind.Absolute);
                 // Only the height is set, so the width is scaled to keep the aspect ratio.
                 bitmap.DecodePixelHeight = 80;

@@ -287,10 +287,13 @@ namespace BRIREREL.Helpers
                 try 
                 {
                     var flagOffsetStr = App.Configuration["ApiSettings:FlagOffsetMM"];
+                    // 22.5 mm when the setting is missing, as in DrawRegistrationNumber.
                     if (!string.IsNullOrEmpty(flagOffsetStr) && double.TryParse(flagOffsetStr, out double fo))
                         flagOffset = fo / 2.0;
+                    else
+                        flagOffset = 22.5;
                 }
-                catch { }
+                catch { flagOffset = 22.5; }
             }
 
             string flagPosition = plate.FlagPosition ?? "Both";

@@ -87,11 +87,10 @@ namespace BRIREREL.Helpers
             if (svg == null)
                 return;
 
+            // Save graphics state; it is restored even when drawing throws
+            System.Drawing.Drawing2D.GraphicsState state = g.Save();
             try
             {
-                // Save graphics state
-                System.Drawing.Drawing2D.GraphicsState state = g.Save();
-
                 // Translate to character position
                 g.TranslateTransform(x, y);
 
@@ -102,13 +101,15 @@ namespace BRIREREL.Helpers
 
                 // Render SVG paths to graphics
                 svg.Draw(g);
-
-                // Restore graphics state
-                g.Restore(state);
             }
             catch (Exception)
             {
                 // Silently skip the character if SVG rendering fails
+            }
+            finally
+            {
+                // Restore graphics state
+                g.Restore(state);
             }
         }
 

@@ -57,8 +57,8 @@ namespace BRIREREL.Helpers
                         bitmap.Save(stream, ImageFormat.Png);
                         stream.Position = 0;
 
-                        // Load as XImage for PDFsharp
-                        var xImage = XImage.FromStream(stream);
+                        // Load as XImage for PDFsharp; the page keeps its own copy once drawn
+                        using var xImage = XImage.FromStream(stream);
                         
                         // Draw scaled to target bounds
                         gfx.DrawImage(xImage, x, y, widthPt, heightPt);

@@ -1251,15 +1251,15 @@ namespace BRIREREL.Services
                 }
 
                 // A null printJobs throws ArgumentNullException at Select, which the general catch
-                // returns as its message. An empty list still posts {"prints":[]}. In the format
-                // string, ':' is the current culture's time separator and HH is 24-hour, so
-                // 3:05:09 pm is written as 15:05:09 under a ':' culture. No offset or zone is
+                // returns as its message. An empty list still posts {"prints":[]}. The invariant
+                // culture keeps ':' and the Gregorian year whatever the machine's culture, and HH
+                // is 24-hour, so 3:05:09 pm is written as 15:05:09. No offset or zone is
                 // written. A null printer name is sent as "".
                 var requestData = new
                 {
                     prints = printJobs.Select(j => new
                     {
-                        printed_at = j.PrintedAt.ToString("yyyy-MM-dd HH:mm:ss"),
+                        printed_at = j.PrintedAt.ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture),
                         printer_name = j.PrinterName ?? string.Empty
                     }).ToArray()
                 };

@@ -42,11 +42,12 @@ public static class LegacyInstall
         try
         {
             string? uninstaller = null;
-            // Only HKCU is searched. A missing key leaves k null, so the path is null and the next
-            // key is tried; the first key with a usable UninstallString wins.
+            // HKCU holds a per-user install and HKLM a per-machine one under Program Files. A key
+            // missing from both leaves k null, so the path is null and the next key is tried; the
+            // first key with a usable UninstallString wins.
             foreach (string key in UninstallKeys)
             {
-                using RegistryKey? k = Registry.CurrentUser.OpenSubKey(key);
+                using RegistryKey? k = Registry.CurrentUser.OpenSubKey(key) ?? Registry.LocalMachine.OpenSubKey(key);
                 uninstaller = UninstallerPath(k?.GetValue("UninstallString") as string);
                 if (uninstaller != null) break;
             }

@@ -150,10 +150,10 @@ public class RegistrationCheckService
                 };
             }
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
         {
-            // HttpClient's 10-second timeout surfaces as a TaskCanceledException, so a timeout
-            // also lands here and is flagged IsCancelled.
+            // Only the caller's own cancel lands here. HttpClient's 10-second timeout is also a
+            // TaskCanceledException, but it goes on to the catch-all as an error.
             return new RegistrationCheckResult
             {
                 IsSuccess = false,

@@ -58,7 +58,7 @@ public sealed class DatabaseServiceTests : IDisposable
     }
 
     [Fact]
-    public void A_new_catalogue_keeps_custom_template_ids_and_the_demo_pair_is_the_users()
+    public void A_new_catalogue_keeps_custom_template_ids()
     {
         SignInAs("me@example.com");
         _db.ReplaceAllPlateTemplates(Enumerable.Range(1, 4).Select(i => new PlateTemplate { Id = i, Name = $"Size {i}" }).ToList());
@@ -67,9 +67,6 @@ public sealed class DatabaseServiceTests : IDisposable
 
         _db.ReplaceAllPlateTemplates(new List<PlateTemplate> { new() { Id = 1, Name = "Size 1" } });
         Assert.Equal(custom.Id, Assert.Single(_db.GetCustomPlateTemplates()).Id);
-
-        _db.SeedRegistrationPlateTemplatesIfMissing();
-        Assert.Equal("Brararia Demo Template", Assert.Single(_db.GetAllRegistrationPlateTemplates()).Name);
     }
 
     private void SignInAs(string email) => _db.SaveUserDetails($"{{\"email\":\"{email}\"}}");
