@@ -204,9 +204,10 @@ public partial class NewShowroomDialog : Window
             // Cards already drawn for this key are skipped, but their height was still updated
             // above.
             if (card.ThumbnailKey == key) continue; // already drawn for this size and colours
-            // The old image is cleared so a card never shows one drawn for another size or colour
-            // while it waits.
+            // The old image and its key are cleared so a card never shows one drawn for another
+            // size or colour while it waits, and is drawn again if this round is overtaken.
             card.Thumbnail = null;
+            card.ThumbnailKey = null;
 
             // Background priority lets typing and layout go ahead of the drawing. Each card is
             // queued as its own item.

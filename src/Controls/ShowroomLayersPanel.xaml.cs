@@ -203,7 +203,10 @@ public partial class ShowroomLayersPanel : UserControl
 
     private static ListBoxItem? ItemUnder(DependencyObject? source)
     {
-        while (source != null && source is not ListBoxItem) source = VisualTreeHelper.GetParent(source);
+        // Content inside text is not a Visual, so it is walked through the logical tree, as in IsOverToggle.
+        while (source != null && source is not ListBoxItem)
+            source = source is Visual || source is System.Windows.Media.Media3D.Visual3D
+                ? VisualTreeHelper.GetParent(source) : System.Windows.LogicalTreeHelper.GetParent(source);
         return source as ListBoxItem;
     }
 

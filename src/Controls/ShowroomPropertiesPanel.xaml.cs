@@ -316,8 +316,8 @@ public partial class ShowroomPropertiesPanel : UserControl
 
     private void ChangeQr(Action<QrElement> change, bool commitNow = true)
     {
-        // This guard also covers the ECC and dark-colour handlers, which do not check _updating
-        // themselves. Without it, setting QrEccBox.SelectedItem in ReloadQr would write the level
+        // This guard also covers the ECC handler, which does not check _updating
+        // itself. Without it, setting QrEccBox.SelectedItem in ReloadQr would write the level
         // back and commit.
         if (_updating || _canvas == null) return;
         foreach (var code in _canvas.SelectedElements.OfType<QrElement>())
@@ -347,6 +347,7 @@ public partial class ShowroomPropertiesPanel : UserControl
 
     private void QrDark_ColourChanged(object sender, string hex)
     {
+        if (_updating) return;
         ChangeQr(c => c.DarkColour = hex, commitNow: false);
         ScheduleCommit();
     }

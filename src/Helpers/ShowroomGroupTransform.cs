@@ -62,16 +62,18 @@ public static class ShowroomGroupTransform
     /// <summary>
     /// The scale a corner or edge handle sets: the growth of the moved edge
     /// about the opposite one, taking the larger axis so the handle stays
-    /// under the cursor and a zero-size axis cannot collapse the block.
+    /// under the cursor. A zero-size axis, or one the handle does not move, gives way to the
+    /// other; with neither the scale stays 1.
     /// </summary>
     public static double ScaleFromCorner(Rect bounds, int handleX, int handleY, Point mouse)
     {
         var anchor = AnchorFor(bounds, handleX, handleY);
         // The handle sign makes outward drags positive: width 100, anchor at 0 and the right
         // handle dragged to 150 give 1.5.
-        var scaleX = bounds.Width > 0 ? (mouse.X - anchor.X) * handleX / bounds.Width : 1;
-        var scaleY = bounds.Height > 0 ? (mouse.Y - anchor.Y) * handleY / bounds.Height : 1;
-        return Math.Max(MinScale, Math.Max(scaleX, scaleY));
+        var scaleX = bounds.Width > 0 && handleX != 0 ? (mouse.X - anchor.X) * handleX / bounds.Width : double.NegativeInfinity;
+        var scaleY = bounds.Height > 0 && handleY != 0 ? (mouse.Y - anchor.Y) * handleY / bounds.Height : double.NegativeInfinity;
+        var scale = Math.Max(scaleX, scaleY);
+        return double.IsNegativeInfinity(scale) ? 1 : Math.Max(MinScale, scale);
     }
 
     /// <summary>The fixed point a scale drag leaves untouched: the corner or edge opposite the handle.</summary>

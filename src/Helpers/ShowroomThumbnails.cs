@@ -42,7 +42,7 @@ namespace BRIREREL.Helpers
                 string path = PathFor(design);
                 return File.Exists(path) ? Read(path) : null;
             }
-            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or NotSupportedException or InvalidOperationException)
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or NotSupportedException or InvalidOperationException or FormatException)
             {
                 return null;
             }

@@ -95,6 +95,8 @@ public sealed class ShowroomSyncService
     public async Task<ShowroomSyncResult> SyncAsync(CancellationToken ct = default)
     {
         var result = new ShowroomSyncResult();
+        // Each pass asks again, so a picture the server has since lost is sent up once more.
+        _confirmedThisRun.Clear();
         try
         {
             // The server may list a guid more than once, and only its latest entry is used.
