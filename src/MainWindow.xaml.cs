@@ -3151,7 +3151,7 @@ namespace BRIREREL
 
         #region Helper Methods
 
-        private (double InkWidth, double InkHeightOffset) MeasureTextInkBounds(string text, string fontFamilyName, double fontSizePt, bool bold = false, bool italic = false)
+        private (double InkHeight, double InkHeightOffset) MeasureTextInkBounds(string text, string fontFamilyName, double fontSizePt, bool bold = false, bool italic = false)
         {
             // Empty or whitespace text has no ink: height and offset are both 0.
             if (string.IsNullOrWhiteSpace(text))
@@ -3227,13 +3227,13 @@ namespace BRIREREL
                                 inkBottom = py;
                         }
 
-                        // The first value is the vertical ink extent, despite its name, and the
+                        // The first value is the vertical ink extent, and the
                         // second is the ink's distance below the text box top. Example: ink on
                         // rows 40 to 99 gives 60 / 300 × 25.4 = 5.08 mm of height, offset 3.39 mm.
-                        double inkWidthMm = (inkBottom - inkTop + 1) / 300.0 * 25.4f;
+                        double inkHeightMm = (inkBottom - inkTop + 1) / 300.0 * 25.4f;
                         double inkOffsetMm = inkTop / 300.0 * 25.4f;
 
-                        return (inkWidthMm, inkOffsetMm);
+                        return (inkHeightMm, inkOffsetMm);
                     }
                 }
             }
@@ -3249,7 +3249,7 @@ namespace BRIREREL
         private double MeasureTextHeightMm(string text, string fontFamilyName, double fontSizePt, bool bold = false, bool italic = false)
         {
             // Returns the vertical ink extent, which is the first value of the tuple.
-            return MeasureTextInkBounds(text, fontFamilyName, fontSizePt, bold, italic).InkWidth;
+            return MeasureTextInkBounds(text, fontFamilyName, fontSizePt, bold, italic).InkHeight;
         }
 
         private (double charHeightMm, double charWidthMm, double narrowCharWidthMm, double charGapMm, double spaceGapMm, double lineSpacing) GetFontSettings(string fontName)
