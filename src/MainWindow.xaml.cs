@@ -2247,14 +2247,14 @@ namespace BRIREREL
         {
             try
             {
-                if (PlateBorder == null || PlateBorder2 == null) return;
+                if (FrontPlateBorder == null || RearPlateBorder == null) return;
 
-                Point plateTopLeft = PlateBorder.PointToScreen(new Point(0, 0));
-                Point plateTopLeft2 = PlateBorder2.PointToScreen(new Point(0, 0));
-                double previewLeft = Math.Min(plateTopLeft.X, plateTopLeft2.X);
+                Point frontTopLeft = FrontPlateBorder.PointToScreen(new Point(0, 0));
+                Point rearTopLeft = RearPlateBorder.PointToScreen(new Point(0, 0));
+                double previewLeft = Math.Min(frontTopLeft.X, rearTopLeft.X);
                 double previewRight = Math.Max(
-                    plateTopLeft.X + PlateBorder.ActualWidth,
-                    plateTopLeft2.X + PlateBorder2.ActualWidth);
+                    frontTopLeft.X + FrontPlateBorder.ActualWidth,
+                    rearTopLeft.X + RearPlateBorder.ActualWidth);
 
                 Rect workArea = SystemParameters.WorkArea;
                 double dialogWidth = fontDialog.Width;
