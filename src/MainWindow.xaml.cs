@@ -153,7 +153,7 @@ namespace BRIREREL
                 bool tight = windowWidth < 1200;
 
                 // Plate label column and preview width -- reduced from the original 240/180 at narrow widths
-                double plateWidth = tight ? 180 : (compact ? 200 : 240);
+                double leftColumnWidth = tight ? 180 : (compact ? 200 : 240);
                 double rightColumnWidth = tight ? 130 : (compact ? 150 : 180);
 
                 foreach (Grid plateRow in new Grid[] { FrontPlateRowGrid, RearPlateRowGrid })
@@ -162,7 +162,7 @@ namespace BRIREREL
                     {
                         // Columns 0 and 2 are the side control panels. The star column between
                         // them takes whatever width is left for the preview.
-                        plateRow.ColumnDefinitions[0].Width = new GridLength(plateWidth);
+                        plateRow.ColumnDefinitions[0].Width = new GridLength(leftColumnWidth);
                         plateRow.ColumnDefinitions[2].Width = new GridLength(rightColumnWidth);
                     }
                 }
