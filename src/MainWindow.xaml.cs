@@ -2528,12 +2528,12 @@ namespace BRIREREL
                 string fontKey = template.FontName ?? "Standard";
                 var (charHeightMm, charWidthMm, narrowCharWidthMm, charGapMm, spaceGapMm, lineSpacing) = GetFontSettings(fontKey);
 
-                double bottomSafeZoneMm = 7.0;
+                double safeZoneMm = 7.0;
                 try
                 {
                     var safeZoneStr = App.Configuration["ApiSettings:SafeZoneThreshold"];
                     if (!string.IsNullOrEmpty(safeZoneStr) && double.TryParse(safeZoneStr, out double sz))
-                        bottomSafeZoneMm = sz;
+                        safeZoneMm = sz;
                 }
                 catch (Exception ex)
                 {
@@ -2642,12 +2642,12 @@ namespace BRIREREL
                     double minEdge = Math.Min(Math.Min(edgeLeft, edgeRight), Math.Min(edgeTop, edgeBottom));
                     edgeLabel.Text = $"Edge: {minEdge:F1}mm";
 
-                    bool edgeSafe = minEdge >= bottomSafeZoneMm;
+                    bool edgeSafe = minEdge >= safeZoneMm;
                     edgeLabel.Foreground = edgeSafe ? System.Windows.Media.Brushes.Green : System.Windows.Media.Brushes.Red;
                     if (!edgeSafe)
                     {
                         isLegal = false;
-                        complianceIssues.Add($"Registration is too close to the plate edge ({minEdge:F1}mm, minimum {bottomSafeZoneMm}mm)");
+                        complianceIssues.Add($"Registration is too close to the plate edge ({minEdge:F1}mm, minimum {safeZoneMm}mm)");
                     }
                 }
 
@@ -2726,12 +2726,12 @@ namespace BRIREREL
                     if (!double.IsNaN(dealerDistance))
                     {
                         dealerLabel.Text = $"Dealer: {dealerDistance:F1}mm{heightTag}";
-                        bool dealerSafe = dealerDistance >= bottomSafeZoneMm;
+                        bool dealerSafe = dealerDistance >= safeZoneMm;
                         dealerLabel.Foreground = dealerSafe ? System.Windows.Media.Brushes.Green : System.Windows.Media.Brushes.Red;
                         if (!dealerSafe)
                         {
                             isLegal = false;
-                            complianceIssues.Add($"Dealer name is too close to the registration ({dealerDistance:F1}mm, minimum {bottomSafeZoneMm}mm)");
+                            complianceIssues.Add($"Dealer name is too close to the registration ({dealerDistance:F1}mm, minimum {safeZoneMm}mm)");
                         }
                     }
                     else
@@ -2774,12 +2774,12 @@ namespace BRIREREL
                     if (!double.IsNaN(postcodeDistance))
                     {
                         postcodeLabel.Text = $"Postcode: {postcodeDistance:F1}mm{heightTag}";
-                        bool postcodeSafe = postcodeDistance >= bottomSafeZoneMm;
+                        bool postcodeSafe = postcodeDistance >= safeZoneMm;
                         postcodeLabel.Foreground = postcodeSafe ? System.Windows.Media.Brushes.Green : System.Windows.Media.Brushes.Red;
                         if (!postcodeSafe)
                         {
                             isLegal = false;
-                            complianceIssues.Add($"Postcode is too close to the registration ({postcodeDistance:F1}mm, minimum {bottomSafeZoneMm}mm)");
+                            complianceIssues.Add($"Postcode is too close to the registration ({postcodeDistance:F1}mm, minimum {safeZoneMm}mm)");
                         }
                     }
                     else
