@@ -506,12 +506,12 @@ namespace BRIREREL
             if (issues.Count > 0)
             {
                 var issueList = string.Join("\n", issues.Select(i => $"  • {i}"));
-                var rendResult = System.Windows.MessageBox.Show(
+                var answer = System.Windows.MessageBox.Show(
                     $"This plate has the following compliance issues:\n\n{issueList}\n\nThe BSAU compliance marker will not be included on this plate as it is non-compliant.\n\nDo you still want to print?",
                     "Compliance Warning",
                     System.Windows.MessageBoxButton.YesNo,
                     System.Windows.MessageBoxImage.Warning);
-                if (rendResult != System.Windows.MessageBoxResult.Yes) return;
+                if (answer != System.Windows.MessageBoxResult.Yes) return;
             }
 
             // Disable button and show printing status
