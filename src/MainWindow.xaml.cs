@@ -2004,9 +2004,9 @@ namespace BRIREREL
         {
             // Load bottom line gap setting and apply to both plates
             string bottomLineGapStr = _db.GetAppSetting("bottom_line_gap_mm");
-            double val = !string.IsNullOrEmpty(bottomLineGapStr) && double.TryParse(bottomLineGapStr, out double parsedGap) ? parsedGap : 4.0;
-            _frontPlate.BottomLineGapMm = val;
-            _rearPlate.BottomLineGapMm = val;
+            double bottomLineGapMm = !string.IsNullOrEmpty(bottomLineGapStr) && double.TryParse(bottomLineGapStr, out double parsedGap) ? parsedGap : 4.0;
+            _frontPlate.BottomLineGapMm = bottomLineGapMm;
+            _rearPlate.BottomLineGapMm = bottomLineGapMm;
 
             // This uses the same legality gating for the marker as printing, one flag per plate.
             string bsauCodeForFront = _frontPlateIsLegal ? _bsauCode : "";
