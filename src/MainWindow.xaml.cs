@@ -904,11 +904,11 @@ namespace BRIREREL
                 string currentState = SerializePairedPlates(_frontPlate, _rearPlate);
                 // Comparing with the saved snapshot means that changing a value back clears the
                 // asterisk again.
-                bool wasModified = currentState != _pairTemplateOriginalState;
+                bool isModified = currentState != _pairTemplateOriginalState;
 
-                if (wasModified != _pairTemplateModified)
+                if (isModified != _pairTemplateModified)
                 {
-                    _pairTemplateModified = wasModified;
+                    _pairTemplateModified = isModified;
                     UpdatePairTemplateStatus(_loadedPairTemplate.Name, _pairTemplateModified);
                 }
             }
