@@ -1878,8 +1878,7 @@ namespace BRIREREL
             if (text != filtered)
             {
                 inputPostCode.Text = filtered;
-                int newCaret = Math.Min(caretIndex, filtered.Length);
-                inputPostCode.CaretIndex = newCaret;
+                inputPostCode.CaretIndex = Math.Min(caretIndex, filtered.Length);
             }
 
             _frontPlate.Postcode = inputPostCode.Text;
