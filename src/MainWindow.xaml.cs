@@ -1330,7 +1330,7 @@ namespace BRIREREL
                         canvas.ActualWidth - 2 * marginXMm * mmToPx - flagOffsetPx,
                         canvas.ActualHeight - 2 * marginYMm * mmToPx);
 
-                    Pen borderPen = new Pen(BRIREREL.Helpers.ColourHelper.ToMediaBrush(plate.BorderColour), borderWidthMm * mmToPx);
+                    Pen borderPen = new Pen(ColourHelper.ToMediaBrush(plate.BorderColour), borderWidthMm * mmToPx);
                     dc.DrawRoundedRectangle(null, borderPen, borderRect, cornerRadiusMm * mmToPx, cornerRadiusMm * mmToPx);
                 }
 
@@ -1481,7 +1481,7 @@ namespace BRIREREL
                             plate.PostCodeFontItalic ? FontStyles.Italic : FontStyles.Normal,
                             plate.PostCodeFontBold ? FontWeights.Bold : FontWeights.Normal,
                             FontStretches.Normal),
-                        fontSizeDip, BRIREREL.Helpers.ColourHelper.ToMediaBrush(plate.PostCodeColour),
+                        fontSizeDip, ColourHelper.ToMediaBrush(plate.PostCodeColour),
                         VisualTreeHelper.GetDpi(this).PixelsPerDip);
 
                 // Top of a bottom-line text and top of its ink, in pixels
@@ -1525,7 +1525,7 @@ namespace BRIREREL
                             plate.DealerNameFontItalic ? FontStyles.Italic : FontStyles.Normal,
                             plate.DealerNameFontBold ? FontWeights.Bold : FontWeights.Normal,
                             FontStretches.Normal),
-                        dealerFontSizeDip, BRIREREL.Helpers.ColourHelper.ToMediaBrush(plate.DealerNameColour),
+                        dealerFontSizeDip, ColourHelper.ToMediaBrush(plate.DealerNameColour),
                         VisualTreeHelper.GetDpi(this).PixelsPerDip);
 
                     // The gap is read from the settings on every render and defaults to 4 mm, so a
@@ -1544,14 +1544,14 @@ namespace BRIREREL
                     {
                         double postcodeFontSizePt = plate.PostCodeFontSize > 0 ? plate.PostCodeFontSize : 14.0;
                         double postcodeFontSizeDip = PtToDip(postcodeFontSizePt);
-                        string[] postcodeLines = BRIREREL.Helpers.PostcodeLayout.Split(plate.Postcode, plate.PostCodeTwoLines);
+                        string[] postcodeLines = PostcodeLayout.Split(plate.Postcode, plate.PostCodeTwoLines);
                         postcodeText = CreatePostcodeText(postcodeLines[postcodeLines.Length - 1], postcodeFontSizeDip);
                         if (postcodeLines.Length == 2)
                             postcodeTopText = CreatePostcodeText(postcodeLines[0], postcodeFontSizeDip);
                         postcodeWidth = Math.Max(postcodeText.Width, postcodeTopText?.Width ?? 0);
                         // LinePitch is given the font size in millimetres, and its result is
                         // converted to pixels.
-                        postcodeLinePitchPx = BRIREREL.Helpers.PostcodeLayout.LinePitch(postcodeFontSizePt * 0.352778) * mmToPx;
+                        postcodeLinePitchPx = PostcodeLayout.LinePitch(postcodeFontSizePt * 0.352778) * mmToPx;
                     }
 
                     // The dealer name, gap and postcode column are centred as one group. Example
@@ -1611,7 +1611,7 @@ namespace BRIREREL
                 {
                     double postcodeFontSizePt = plate.PostCodeFontSize > 0 ? plate.PostCodeFontSize : 14.0;
                     double postcodeFontSizeDip = PtToDip(postcodeFontSizePt);
-                    string[] postcodeLines = BRIREREL.Helpers.PostcodeLayout.Split(plate.Postcode, plate.PostCodeTwoLines);
+                    string[] postcodeLines = PostcodeLayout.Split(plate.Postcode, plate.PostCodeTwoLines);
                     string bottomLine = postcodeLines[postcodeLines.Length - 1];
                     var postcodeText = CreatePostcodeText(bottomLine, postcodeFontSizeDip);
                     var postcodeTopText = postcodeLines.Length == 2 ? CreatePostcodeText(postcodeLines[0], postcodeFontSizeDip) : null;
@@ -1625,7 +1625,7 @@ namespace BRIREREL
                     if (postcodeTopText != null)
                     {
                         postcodeTopX = (canvas.ActualWidth - postcodeTopText.Width) / 2 + bottomFlagShift;
-                        postcodeTopY = postcodeY - BRIREREL.Helpers.PostcodeLayout.LinePitch(postcodeFontSizePt * 0.352778) * mmToPx;
+                        postcodeTopY = postcodeY - PostcodeLayout.LinePitch(postcodeFontSizePt * 0.352778) * mmToPx;
                         dc.DrawRectangle(TextBackgroundBrush(), null, TextBackgroundRect(postcodeTopText, postcodeTopX, postcodeTopY));
                     }
 
@@ -1655,12 +1655,12 @@ namespace BRIREREL
                 if (!string.IsNullOrWhiteSpace(plate.Postcode))
                 {
                     double postcodeFontSizePt = plate.PostCodeFontSize > 0 ? plate.PostCodeFontSize : 14.0;
-                    string[] postcodeLines = BRIREREL.Helpers.PostcodeLayout.Split(plate.Postcode, plate.PostCodeTwoLines);
+                    string[] postcodeLines = PostcodeLayout.Split(plate.Postcode, plate.PostCodeTwoLines);
                     // The first postcode line is measured as if it sat on the bottom row. It is
                     // then lifted by one line pitch for each extra line, which gives the ink top
                     // of the highest postcode line. With a single line nothing is lifted.
                     var postcodeBounds = GetBottomTextPosition(postcodeLines[0], plate.PostCodeFontName, postcodeFontSizePt, plate.PostCodeYPosition, plate.PostCodeFontBold, plate.PostCodeFontItalic);
-                    double extraLinesPx = (postcodeLines.Length - 1) * BRIREREL.Helpers.PostcodeLayout.LinePitch(postcodeFontSizePt * 0.352778) * mmToPx;
+                    double extraLinesPx = (postcodeLines.Length - 1) * PostcodeLayout.LinePitch(postcodeFontSizePt * 0.352778) * mmToPx;
                     postcodeDistanceMm = (postcodeBounds.InkTopPx - extraLinesPx - textBlockBottom) / mmToPx;
                 }
 
@@ -1753,7 +1753,7 @@ namespace BRIREREL
                         {
                             double charWidthMmThis = (c == '1' || c == 'I' || c == 'i') ? narrowCharWidthMm : charWidthMm;
                             double charWidthPx = charWidthMmThis * mmToPx;
-                            BRIREREL.Helpers.SvgCharacterWpfHelper.RenderCharacterAsBitmap(dc, c, xStart, y, charHeightPx, charWidthPx, fontKey);
+                            SvgCharacterWpfHelper.RenderCharacterAsBitmap(dc, c, xStart, y, charHeightPx, charWidthPx, fontKey);
                             xStart += charWidthPx;
 
                             if (!isLast && next != 32)
@@ -2764,7 +2764,7 @@ namespace BRIREREL
                 if (!string.IsNullOrWhiteSpace(plate.Postcode))
                 {
                     double postcodeFontSizePt = plate.PostCodeFontSize > 0 ? plate.PostCodeFontSize : 14.0;
-                    var postcodeLines = BRIREREL.Helpers.PostcodeLayout.Split(plate.Postcode, plate.PostCodeTwoLines);
+                    var postcodeLines = PostcodeLayout.Split(plate.Postcode, plate.PostCodeTwoLines);
                     // For a two-line postcode the smaller line's ink height is the one tested
                     // against the limits.
                     double postcodeTextHeightMm = postcodeLines.Min(line => MeasureTextHeightMm(line, plate.PostCodeFontName, postcodeFontSizePt, plate.PostCodeFontBold, plate.PostCodeFontItalic));
