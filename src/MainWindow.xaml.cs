@@ -546,7 +546,7 @@ namespace BRIREREL
                 statusLabel.Text = "Rendering...";
 
                 // Allow UI to update before starting render
-                await System.Threading.Tasks.Task.Delay(50);
+                await Task.Delay(50);
 
                 // Conditionally include BSAU code based on registration plate legality
                 bool isPlateLegal = (plateName == "Front") ? _frontPlateIsLegal : _rearPlateIsLegal;
@@ -555,7 +555,7 @@ namespace BRIREREL
                 string bsauCodeForPrint = isPlateLegal ? _bsauCode : "";
 
                 // Print on background thread with calibration offsets and mirroring
-                await System.Threading.Tasks.Task.Run(() =>
+                await Task.Run(() =>
                 {
                     // Runs on a thread-pool thread so the window stays responsive. The same plate
                     // object is read there while the UI stays usable.
@@ -583,7 +583,7 @@ namespace BRIREREL
                 _db.InsertPrintJob(selectedPrinter.DisplayName);
 
                 // Reset status after a moment
-                await System.Threading.Tasks.Task.Delay(3000);
+                await Task.Delay(3000);
                 statusLabel.Text = "Ready";
                 statusLabel.Foreground = new SolidColorBrush(System.Windows.Media.Color.FromRgb(107, 114, 128)); // Gray color
             }
@@ -601,7 +601,7 @@ namespace BRIREREL
                 _db.WriteLog($"Print failed for {plateName} plate: {ex.Message}", "Error", "Printing", ex.StackTrace);
 
                 // Reset status after error
-                await System.Threading.Tasks.Task.Delay(3000);
+                await Task.Delay(3000);
                 statusLabel.Text = "Ready";
                 statusLabel.Foreground = new SolidColorBrush(System.Windows.Media.Color.FromRgb(107, 114, 128)); // Gray color
             }
@@ -689,7 +689,7 @@ namespace BRIREREL
         }
 
         // Helper method to sync all plate templates with API
-        private async System.Threading.Tasks.Task SyncAllTemplatesWithApi()
+        private async Task SyncAllTemplatesWithApi()
         {
             try
             {
@@ -3116,7 +3116,7 @@ namespace BRIREREL
                 TimeSpan.FromSeconds(30), TimeSpan.FromSeconds(30));
         }
 
-        private async System.Threading.Tasks.Task SyncPrintCountToServer()
+        private async Task SyncPrintCountToServer()
         {
             try
             {
