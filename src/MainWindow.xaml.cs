@@ -379,8 +379,8 @@ namespace BRIREREL
             // Ensure flag UI state matches defaults
             try
             {
-                var flagFront = FindName("FlagCheckboxFront") as System.Windows.Controls.CheckBox;
-                var flagRear = FindName("FlagCheckboxRear") as System.Windows.Controls.CheckBox;
+                var flagFront = FindName("FlagCheckboxFront") as CheckBox;
+                var flagRear = FindName("FlagCheckboxRear") as CheckBox;
                 // Setting IsChecked raises the Changed handlers, which write the same value back
                 // and re-render.
                 if (flagFront != null) flagFront.IsChecked = _frontPlate.HasFlag;
@@ -797,8 +797,8 @@ namespace BRIREREL
                     // Update flags
                     try
                     {
-                        var flagFront = FindName("FlagCheckboxFront") as System.Windows.Controls.CheckBox;
-                        var flagRear = FindName("FlagCheckboxRear") as System.Windows.Controls.CheckBox;
+                        var flagFront = FindName("FlagCheckboxFront") as CheckBox;
+                        var flagRear = FindName("FlagCheckboxRear") as CheckBox;
                         if (flagFront != null) flagFront.IsChecked = _frontPlate.HasFlag;
                         if (flagRear != null) flagRear.IsChecked = _rearPlate.HasFlag;
                         UpdateFlagPositionUI(true);
@@ -1056,7 +1056,7 @@ namespace BRIREREL
 
         private void FlagCheckboxFront_Changed(object sender, RoutedEventArgs e)
         {
-            _frontPlate.HasFlag = (sender as System.Windows.Controls.CheckBox)?.IsChecked == true;
+            _frontPlate.HasFlag = (sender as CheckBox)?.IsChecked == true;
             UpdateFlagPositionUI(true);
             RenderPlate(_frontPlate, PlateCanvasFront);
             UpdateDistanceIndicators(_frontPlate, true);
@@ -1191,7 +1191,7 @@ namespace BRIREREL
 
         private void FlagCheckboxRear_Changed(object sender, RoutedEventArgs e)
         {
-            _rearPlate.HasFlag = (sender as System.Windows.Controls.CheckBox)?.IsChecked == true;
+            _rearPlate.HasFlag = (sender as CheckBox)?.IsChecked == true;
             UpdateFlagPositionUI(false);
             RenderPlate(_rearPlate, PlateCanvasRear);
             UpdateDistanceIndicators(_rearPlate, false);
