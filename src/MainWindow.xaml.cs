@@ -313,7 +313,7 @@ namespace BRIREREL
                 {
                     // UseShellExecute must be true for a URL to open in the default handler.
                     // Without it, .NET treats FileName as an executable.
-                    System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
+                    Process.Start(new ProcessStartInfo
                     {
                         FileName = url,
                         UseShellExecute = true
@@ -519,7 +519,7 @@ namespace BRIREREL
             statusLabel.Text = "Preparing...";
             statusLabel.Foreground = new SolidColorBrush(System.Windows.Media.Color.FromRgb(251, 146, 60)); // Orange warning color
 
-            var sw = System.Diagnostics.Stopwatch.StartNew();
+            var sw = Stopwatch.StartNew();
 
             try
             {
@@ -1819,7 +1819,7 @@ namespace BRIREREL
             var formats = _db.GetAllRegistrationFormats();
             // Formats are read from the database on every change. IsMatch finds a match anywhere
             // in the input, so only patterns anchored with ^ and $ check the whole registration.
-            bool match = formats.Any(f => System.Text.RegularExpressions.Regex.IsMatch(input, f.Regex));
+            bool match = formats.Any(f => Regex.IsMatch(input, f.Regex));
 
             if (match)
             {
