@@ -162,7 +162,7 @@ namespace BRIREREL
                 System.Threading.Thread.Sleep(100);
             });
 
-            // Step 3.5: Fetch templates from server (AFTER all local stores are initialized)
+            // Fetch templates from server (AFTER all local stores are initialized)
             // This ensures no local templates conflict with server templates
             splash.UpdateStatus("Syncing templates from server...");
             await FetchTemplatesFromServer();
