@@ -15,15 +15,15 @@ public static class PrinterScanner
         foreach (string name in PrinterSettings.InstalledPrinters)
         {
             PrinterSettings ps = new PrinterSettings { PrinterName = name };
-            string driver = ps.PrinterName;
+            string printerName = ps.PrinterName;
 
             // The key is SHA-256 of the trimmed, lower-cased name in Base64 (44 chars). The same
             // printer gets the same key on every run, whatever the case or padding.
-            string uniqueKey = GenerateHash(driver.Trim().ToLowerInvariant());
+            string uniqueKey = GenerateHash(printerName.Trim().ToLowerInvariant());
             list.Add(new Printer
             {
                 DisplayName = name,
-                DriverName = driver,
+                DriverName = printerName,
                 UniqueKey = uniqueKey,
                 LastSeen = System.DateTime.Now
             });
