@@ -30,7 +30,7 @@ namespace BRIREREL
         {
             DispatcherUnhandledException += OnDispatcherUnhandledException;
             AppDomain.CurrentDomain.UnhandledException += OnDomainUnhandledException;
-            System.Threading.Tasks.TaskScheduler.UnobservedTaskException += OnUnobservedTaskException;
+            TaskScheduler.UnobservedTaskException += OnUnobservedTaskException;
         }
 
         private void OnDispatcherUnhandledException(object sender, System.Windows.Threading.DispatcherUnhandledExceptionEventArgs e)
@@ -63,7 +63,7 @@ namespace BRIREREL
             RaiseEmergencySave();
         }
 
-        private static void OnUnobservedTaskException(object? sender, System.Threading.Tasks.UnobservedTaskExceptionEventArgs e)
+        private static void OnUnobservedTaskException(object? sender, UnobservedTaskExceptionEventArgs e)
         {
             Log("Background task error", e.Exception);
             e.SetObserved();
@@ -188,7 +188,7 @@ namespace BRIREREL
             this.ShutdownMode = ShutdownMode.OnLastWindowClose;
 
             // Check for a newer version in the background.
-            BRIREREL.Services.AppUpdater.CheckInBackgroundAsync(main);
+            AppUpdater.CheckInBackgroundAsync(main);
         }
         
 

@@ -972,13 +972,13 @@ namespace BRIREREL.Services
                     else
                     {
                         // Generate new GUID if parsing fails
-                        template.Guid = System.Guid.NewGuid();
+                        template.Guid = Guid.NewGuid();
                     }
                 }
                 else
                 {
                     // Generate new GUID if not provided
-                    template.Guid = System.Guid.NewGuid();
+                    template.Guid = Guid.NewGuid();
                 }
 
                 // Parse name (required field)
