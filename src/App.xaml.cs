@@ -79,7 +79,7 @@ namespace BRIREREL
                 // Subscribers touch WPF controls, which are thread-affined.
                 // A fault raised on a background thread must not turn the
                 // recovery attempt into a hard cross-thread exception.
-                var dispatcher = ((System.Windows.Threading.DispatcherObject?)System.Windows.Application.Current)?.Dispatcher;
+                var dispatcher = Application.Current?.Dispatcher;
                 if (dispatcher == null || dispatcher.CheckAccess())
                 {
                     Invoke();
