@@ -22,38 +22,38 @@ namespace BRIREREL
             try
             {
                 string dbPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "BRIREREL", "plates.db");
-                string path = $"Filename={dbPath};Mode=Shared";
+                string connectionString = $"Filename={dbPath};Mode=Shared";
 
-                using (LiteDatabase liteDatabase = new LiteDatabase(path))
+                using (LiteDatabase liteDatabase = new LiteDatabase(connectionString))
                 {
-                    List<BsonDocument> list = liteDatabase.GetCollection(collectionName).FindAll().ToList();
+                    List<BsonDocument> documents = liteDatabase.GetCollection(collectionName).FindAll().ToList();
                     DataTable dataTable = new DataTable();
 
                     // Without a column list, columns come from the first document only, so fields
                     // that appear only in later documents are not shown. An empty collection with
                     // no list shows the message and leaves the grid empty.
-                    List<string> list2 = ((columnsToShow != null) ? columnsToShow.ToList() : list.FirstOrDefault()?.Keys.ToList());
-                    if (list2 == null || list2.Count == 0)
+                    List<string> columns = ((columnsToShow != null) ? columnsToShow.ToList() : documents.FirstOrDefault()?.Keys.ToList());
+                    if (columns == null || columns.Count == 0)
                     {
                         MessageBox.Show("No data to show.");
                         return;
                     }
 
-                    foreach (string col in list2)
+                    foreach (string column in columns)
                     {
                         // Columns default to string, so the grid sorts text-wise: "10" comes
                         // before "9".
-                        dataTable.Columns.Add(col);
+                        dataTable.Columns.Add(column);
                     }
 
-                    foreach (BsonDocument doc in list)
+                    foreach (BsonDocument doc in documents)
                     {
                         DataRow dataRow = dataTable.NewRow();
-                        foreach (string col2 in list2)
+                        foreach (string column in columns)
                         {
                             // Fields missing from a document show as empty cells rather than
                             // failing the row.
-                            dataRow[col2] = (doc.ContainsKey(col2) ? doc[col2]?.ToString() : "");
+                            dataRow[column] = (doc.ContainsKey(column) ? doc[column]?.ToString() : "");
                         }
 
                         dataTable.Rows.Add(dataRow);
