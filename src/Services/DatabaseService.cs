@@ -19,7 +19,7 @@ namespace BRIREREL.Services
         private const string ShowroomImagesCollection = "showroom_images";
         private const string ShowroomDraftsCollection = "showroom_drafts";
         private static readonly object _lockObject = new object();
-        private readonly string _collectionName = "plates";
+        private readonly string _platesCollectionName = "plates";
 
         public DatabaseService()
         {
@@ -113,14 +113,14 @@ namespace BRIREREL.Services
         {
             ExecuteWithDatabase(db =>
             {
-                var col = db.GetCollection<RegistrationPlate>(_collectionName);
+                var col = db.GetCollection<RegistrationPlate>(_platesCollectionName);
                 col.Insert(plate);
             });
         }
 
         public List<RegistrationPlate> GetAllPlates()
         {
-            return ExecuteWithDatabase(db => db.GetCollection<RegistrationPlate>(_collectionName).FindAll().ToList());
+            return ExecuteWithDatabase(db => db.GetCollection<RegistrationPlate>(_platesCollectionName).FindAll().ToList());
         }
 
         public List<Printer> GetAllPrinters()
@@ -137,7 +137,7 @@ namespace BRIREREL.Services
         {
             ExecuteWithDatabase(db =>
             {
-                var col = db.GetCollection<RegistrationPlate>(_collectionName);
+                var col = db.GetCollection<RegistrationPlate>(_platesCollectionName);
                 col.Delete(id);
             });
         }
