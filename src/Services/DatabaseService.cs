@@ -680,10 +680,10 @@ namespace BRIREREL.Services
                 {
                     try
                     {
-                        var doc = System.Text.Json.JsonDocument.Parse(userDetailsJson);
+                        var doc = JsonDocument.Parse(userDetailsJson);
                         var rootElement = doc.RootElement;
                         
-                        System.Text.Json.JsonElement? companyLogoElement = null;
+                        JsonElement? companyLogoElement = null;
                         
                         // Check root level
                         if (rootElement.TryGetProperty("company_logo", out var rootCompanyLogoElem))
@@ -691,7 +691,7 @@ namespace BRIREREL.Services
                             companyLogoElement = rootCompanyLogoElem;
                         }
                         // Check data object
-                        else if (rootElement.TryGetProperty("data", out var dataElem) && dataElem.ValueKind == System.Text.Json.JsonValueKind.Object)
+                        else if (rootElement.TryGetProperty("data", out var dataElem) && dataElem.ValueKind == JsonValueKind.Object)
                         {
                             if (dataElem.TryGetProperty("company_logo", out var dataCompanyLogoElem))
                             {
@@ -699,7 +699,7 @@ namespace BRIREREL.Services
                             }
                         }
                         // Check user object
-                        else if (rootElement.TryGetProperty("user", out var userElem) && userElem.ValueKind == System.Text.Json.JsonValueKind.Object)
+                        else if (rootElement.TryGetProperty("user", out var userElem) && userElem.ValueKind == JsonValueKind.Object)
                         {
                             if (userElem.TryGetProperty("company_logo", out var userCompanyLogoElem))
                             {
@@ -710,13 +710,13 @@ namespace BRIREREL.Services
                         if (companyLogoElement.HasValue)
                         {
                             var companyLogoValue = companyLogoElement.Value;
-                            if (companyLogoValue.ValueKind == System.Text.Json.JsonValueKind.String)
+                            if (companyLogoValue.ValueKind == JsonValueKind.String)
                             {
                                 var companyLogoBase64 = companyLogoValue.GetString() ?? "";
                                 if (companyLogoBase64.Length > 0)
                                 {
                                     // Save logo to file system
-                                    BRIREREL.Helpers.CompanyLogoHelper.SaveLogoFromBase64(companyLogoBase64);
+                                    CompanyLogoHelper.SaveLogoFromBase64(companyLogoBase64);
                                 }
                             }
                         }
@@ -771,7 +771,7 @@ namespace BRIREREL.Services
                 var col = db.GetCollection<UserDetails>("user_details");
                 col.DeleteAll();
             });
-            BRIREREL.Helpers.CompanyLogoHelper.DeleteLogo();
+            CompanyLogoHelper.DeleteLogo();
             WriteLog("User details cleared from database.", "Info", "Auth");
         }
 
@@ -1035,7 +1035,7 @@ namespace BRIREREL.Services
             // Only JsonException is caught: corrupt JSON reads as a missing design, and other
             // errors propagate.
             if (string.IsNullOrEmpty(json)) return null;
-            try { return ShowroomDocument.FromJson(json); } catch (System.Text.Json.JsonException) { return null; }
+            try { return ShowroomDocument.FromJson(json); } catch (JsonException) { return null; }
         }
 
         public void DeleteShowroomDesign(string guid)
@@ -1235,7 +1235,7 @@ namespace BRIREREL.Services
             });
             // Corrupt draft JSON reads as no draft, and only JsonException is caught.
             if (string.IsNullOrEmpty(json)) return null;
-            try { return ShowroomDocument.FromJson(json); } catch (System.Text.Json.JsonException) { return null; }
+            try { return ShowroomDocument.FromJson(json); } catch (JsonException) { return null; }
         }
 
         public void DeleteShowroomDraft(string guid)
