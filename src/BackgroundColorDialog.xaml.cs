@@ -46,7 +46,7 @@ namespace BRIREREL
                     BorderBrush = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#E2E8F0")),
                     BorderThickness = new Thickness(1),
                     Background = new SolidColorBrush((Color)ColorConverter.ConvertFromString(color)),
-                    Cursor = System.Windows.Input.Cursors.Hand,
+                    Cursor = Cursors.Hand,
                     Tag = color
                 };
                 // Each swatch keeps its hex string in Tag, and the handler reads the colour from

@@ -21,7 +21,7 @@ namespace BRIREREL
             GapInput.Text = currentGapMm.ToString();
         }
 
-        private void GapInput_PreviewTextInput(object sender, System.Windows.Input.TextCompositionEventArgs e)
+        private void GapInput_PreviewTextInput(object sender, TextCompositionEventArgs e)
         {
             // Rejects any typed text that is not an integer, so letters never reach the box. The
             // range is checked on Save.

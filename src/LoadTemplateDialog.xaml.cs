@@ -213,7 +213,7 @@ namespace BRIREREL
                 TextAlignment = TextAlignment.Center,
                 VerticalAlignment = VerticalAlignment.Center,
                 HorizontalAlignment = HorizontalAlignment.Center,
-                Foreground = System.Windows.Media.Brushes.Gray,
+                Foreground = Brushes.Gray,
                 FontStyle = FontStyles.Italic,
                 Margin = new Thickness(20)
             };
@@ -285,7 +285,7 @@ namespace BRIREREL
                         TextAlignment = TextAlignment.Center,
                         VerticalAlignment = VerticalAlignment.Center,
                         HorizontalAlignment = HorizontalAlignment.Center,
-                        Foreground = System.Windows.Media.Brushes.Gray,
+                        Foreground = Brushes.Gray,
                         FontStyle = FontStyles.Italic,
                         Margin = new Thickness(20)
                     };
@@ -446,7 +446,7 @@ namespace BRIREREL
             {
                 // HTTP request failed - silently handle, will sync automatically when API is back
             }
-            catch (System.Threading.Tasks.TaskCanceledException)
+            catch (TaskCanceledException)
             {
                 // Request was cancelled/timed out - silently handle, will sync automatically when API is back
             }

@@ -18,7 +18,7 @@ namespace BRIREREL
         {
             try
             {
-                base.Cursor = Cursors.Wait;
+                Cursor = Cursors.Wait;
                 // The query is lazy, so GetAllPrintersInfo actually runs at ToList below, still
                 // inside this try. Unavailable printers show "--" instead of zero values.
                 var displayData = from printer in PrinterHelper.GetAllPrintersInfo(520, 111)
@@ -44,7 +44,7 @@ namespace BRIREREL
             finally
             {
                 // Reset in finally so a failed load never leaves the wait cursor showing.
-                base.Cursor = Cursors.Arrow;
+                Cursor = Cursors.Arrow;
             }
         }
 
