@@ -3,14 +3,14 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
-using OsSvg = Svg.SvgDocument;
+using Svg;
 
 namespace BRIREREL.Helpers
 {
     // Helper class to load and render SVG character outlines
     public static class SvgCharacterHelper
     {
-        private static readonly Dictionary<string, OsSvg> _svgCache = new();
+        private static readonly Dictionary<string, SvgDocument> _svgCache = new();
         private static readonly object _cacheLock = new();
         /// <summary>
         /// This is set before the diagnostics run, so they run at most once per process.
@@ -18,7 +18,7 @@ namespace BRIREREL.Helpers
         private static bool _diagnosticsRun = false;
 
         // Get SVG document for a character
-        public static OsSvg? GetCharacterSvg(char character, string fontType = "Standard")
+        public static SvgDocument? GetCharacterSvg(char character, string fontType = "Standard")
         {
             // The key is upper-cased, so 'a' and 'A' share one document and one resource.
             char upper = char.ToUpper(character);
@@ -59,7 +59,7 @@ namespace BRIREREL.Helpers
                             using Stream? fallbackStream = asm.GetManifestResourceStream(fallback);
                             if (fallbackStream != null)
                             {
-                                OsSvg fallbackSvg = OsSvg.Open<OsSvg>(fallbackStream);
+                                SvgDocument fallbackSvg = SvgDocument.Open<SvgDocument>(fallbackStream);
                                 _svgCache[cacheKey] = fallbackSvg;
                                 return fallbackSvg;
                             }
@@ -67,7 +67,7 @@ namespace BRIREREL.Helpers
                         return null;
                     }
 
-                    OsSvg svg = OsSvg.Open<OsSvg>(stream);
+                    SvgDocument svg = SvgDocument.Open<SvgDocument>(stream);
                     _svgCache[cacheKey] = svg;
                     return svg;
                 }
@@ -83,7 +83,7 @@ namespace BRIREREL.Helpers
         public static void RenderCharacter(Graphics g, char character, float x, float y, float heightMm, float widthMm, string fontType = "Standard")
         {
             // Load character SVG
-            OsSvg? svg = GetCharacterSvg(character, fontType);
+            SvgDocument? svg = GetCharacterSvg(character, fontType);
             if (svg == null)
                 return;
 
@@ -118,7 +118,7 @@ namespace BRIREREL.Helpers
         {
             // The document is still loaded here, so it is cached even though an empty path is
             // returned.
-            OsSvg? svg = GetCharacterSvg(character, fontType);
+            SvgDocument? svg = GetCharacterSvg(character, fontType);
             if (svg == null)
                 return new System.Drawing.Drawing2D.GraphicsPath();
 

@@ -9,7 +9,7 @@ using System.Windows;
 using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using OsSvg = Svg.SvgDocument;
+using Svg;
 
 namespace BRIREREL.Helpers
 {
@@ -51,7 +51,7 @@ namespace BRIREREL.Helpers
                             using Stream? fallbackStream = asm.GetManifestResourceStream(fallback);
                             if (fallbackStream != null)
                             {
-                                OsSvg fallbackSvg = OsSvg.Open<OsSvg>(fallbackStream);
+                                SvgDocument fallbackSvg = SvgDocument.Open<SvgDocument>(fallbackStream);
                                 Geometry? fallbackGeometry = ConvertSvgToGeometry(fallbackSvg);
                                 if (fallbackGeometry != null)
                                 {
@@ -69,7 +69,7 @@ namespace BRIREREL.Helpers
                         return null;
                     }
 
-                    OsSvg svg = OsSvg.Open<OsSvg>(stream);
+                    SvgDocument svg = SvgDocument.Open<SvgDocument>(stream);
 
                     // Convert Svg paths to WPF Geometry
                     Geometry? geometry = ConvertSvgToGeometry(svg);
@@ -91,7 +91,7 @@ namespace BRIREREL.Helpers
         }
 
         // Convert SVG document to WPF Geometry from the document's path data
-        private static Geometry? ConvertSvgToGeometry(OsSvg svgDoc)
+        private static Geometry? ConvertSvgToGeometry(SvgDocument svgDoc)
         {
             try
             {
@@ -161,7 +161,7 @@ namespace BRIREREL.Helpers
             {
                 // This reuses SvgCharacterHelper's cached document rather than the geometry cache
                 // in this class.
-                OsSvg? svg = SvgCharacterHelper.GetCharacterSvg(character, fontType);
+                SvgDocument? svg = SvgCharacterHelper.GetCharacterSvg(character, fontType);
                 if (svg == null)
                     return;
 
