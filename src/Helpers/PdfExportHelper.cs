@@ -562,11 +562,11 @@ namespace BRIREREL.Helpers
 
                 // 0.26458 mm is 1/96 inch, so DealerYPosition is read in 1/96-inch units; a
                 // positive value moves the text down.
-                double dealerTextureYMm = plate.DealerYPosition * 0.26458;
+                double dealerOffsetYMm = plate.DealerYPosition * 0.26458;
                 // The name's bottom sits 2.5 mm above the page bottom before the Y offset; the
                 // postcode-only branch uses 3 mm.
                 double coloredBlockHeightPt = (heightMm - 2.5) * mmToPt;
-                double nameY = coloredBlockHeightPt - nameSize.Height + dealerTextureYMm * mmToPt;
+                double nameY = coloredBlockHeightPt - nameSize.Height + dealerOffsetYMm * mmToPt;
 
                 // Background rectangle for dealer name
                 var nameBgRect = new XRect(
@@ -587,10 +587,10 @@ namespace BRIREREL.Helpers
                 {
                     postcodeCenterX = nameBlockLeftPt + nameSize.Width + gapPt + postcodeSize.Width / 2.0;
                     double nameBottomY = nameY + nameSize.Height;
-                    double postcodeTextureYMm = plate.PostCodeYPosition * 0.26458;
+                    double postcodeOffsetYMm = plate.PostCodeYPosition * 0.26458;
                     // The postcode's last line is aligned to the name's bottom edge before its own
                     // Y offset.
-                    postcodeY = nameBottomY - postcodeSize.Height + postcodeTextureYMm * mmToPt;
+                    postcodeY = nameBottomY - postcodeSize.Height + postcodeOffsetYMm * mmToPt;
                     // Background rectangle for each postcode line
                     for (int pi = 0; pi < pdfPostcodeLines.Length; pi++)
                     {
@@ -635,11 +635,11 @@ namespace BRIREREL.Helpers
                 XSize postcodeSize = gfx.MeasureString(plate.Postcode, postcodeFont);
 
                 double centerX = widthMm * mmToPt / 2.0 + flagOffsetPt;
-                double postcodeTextureYMm = plate.PostCodeYPosition * 0.26458;
+                double postcodeOffsetYMm = plate.PostCodeYPosition * 0.26458;
                 // Bottom reference is 3 mm above the page edge here, against 2.5 mm when a dealer
                 // name is shown.
                 double coloredBlockHeightPt = (heightMm - 3.0) * mmToPt;
-                double postcodeY = coloredBlockHeightPt - postcodeSize.Height + postcodeTextureYMm * mmToPt;
+                double postcodeY = coloredBlockHeightPt - postcodeSize.Height + postcodeOffsetYMm * mmToPt;
 
                 var pdfLines2 = PostcodeLayout.Split(plate.Postcode, plate.PostCodeTwoLines);
                 double pdfPitch2 = PostcodeLayout.LinePitch(fontSize);
