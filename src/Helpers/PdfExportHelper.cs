@@ -565,8 +565,8 @@ namespace BRIREREL.Helpers
                 double dealerOffsetYMm = plate.DealerYPosition * 0.26458;
                 // The name's bottom sits 2.5 mm above the page bottom before the Y offset; the
                 // postcode-only branch uses 3 mm.
-                double coloredBlockHeightPt = (heightMm - 2.5) * mmToPt;
-                double nameY = coloredBlockHeightPt - nameSize.Height + dealerOffsetYMm * mmToPt;
+                double textBottomPt = (heightMm - 2.5) * mmToPt;
+                double nameY = textBottomPt - nameSize.Height + dealerOffsetYMm * mmToPt;
 
                 // Background rectangle for dealer name
                 var nameBgRect = new XRect(
@@ -638,8 +638,8 @@ namespace BRIREREL.Helpers
                 double postcodeOffsetYMm = plate.PostCodeYPosition * 0.26458;
                 // Bottom reference is 3 mm above the page edge here, against 2.5 mm when a dealer
                 // name is shown.
-                double coloredBlockHeightPt = (heightMm - 3.0) * mmToPt;
-                double postcodeY = coloredBlockHeightPt - postcodeSize.Height + postcodeOffsetYMm * mmToPt;
+                double textBottomPt = (heightMm - 3.0) * mmToPt;
+                double postcodeY = textBottomPt - postcodeSize.Height + postcodeOffsetYMm * mmToPt;
 
                 var pdfLines2 = PostcodeLayout.Split(plate.Postcode, plate.PostCodeTwoLines);
                 double pdfPitch2 = PostcodeLayout.LinePitch(fontSize);
