@@ -641,14 +641,14 @@ namespace BRIREREL.Helpers
                 double textBottomPt = (heightMm - 3.0) * mmToPt;
                 double postcodeY = textBottomPt - postcodeSize.Height + postcodeOffsetYMm * mmToPt;
 
-                var pdfLines2 = PostcodeLayout.Split(plate.Postcode, plate.PostCodeTwoLines);
-                double pdfPitch2 = PostcodeLayout.LinePitch(fontSize);
+                var postcodeLines = PostcodeLayout.Split(plate.Postcode, plate.PostCodeTwoLines);
+                double postcodeLinePitch = PostcodeLayout.LinePitch(fontSize);
 
                 // Backgrounds first so no rectangle covers an earlier line's text
-                for (int pi = 0; pi < pdfLines2.Length; pi++)
+                for (int pi = 0; pi < postcodeLines.Length; pi++)
                 {
-                    double lineY = postcodeY - (pdfLines2.Length - 1 - pi) * pdfPitch2;
-                    double lineW = gfx.MeasureString(pdfLines2[pi], postcodeFont).Width;
+                    double lineY = postcodeY - (postcodeLines.Length - 1 - pi) * postcodeLinePitch;
+                    double lineW = gfx.MeasureString(postcodeLines[pi], postcodeFont).Width;
                     var pcRect = new XRect(
                         centerX - lineW / 2.0 - 3 * mmToPt,
                         lineY - 1.5 * mmToPt,
@@ -659,10 +659,10 @@ namespace BRIREREL.Helpers
 
                 var centerFmt = new XStringFormat { Alignment = XStringAlignment.Center, LineAlignment = XLineAlignment.Near };
 
-                for (int pi = 0; pi < pdfLines2.Length; pi++)
+                for (int pi = 0; pi < postcodeLines.Length; pi++)
                 {
-                    double lineY = postcodeY - (pdfLines2.Length - 1 - pi) * pdfPitch2;
-                    gfx.DrawString(pdfLines2[pi], postcodeFont, postcodeFontBrush, centerX, lineY, centerFmt);
+                    double lineY = postcodeY - (postcodeLines.Length - 1 - pi) * postcodeLinePitch;
+                    gfx.DrawString(postcodeLines[pi], postcodeFont, postcodeFontBrush, centerX, lineY, centerFmt);
                 }
             }
         }
