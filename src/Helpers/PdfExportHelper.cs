@@ -552,12 +552,12 @@ namespace BRIREREL.Helpers
                 }
 
                 // Total width: the name block, plus the gap and postcode when the postcode is shown.
-                double xrTotalWidthPt = nameSize.Width;
-                if (hasPostcode) xrTotalWidthPt += gapPt + postcodeSize.Width;
+                double totalWidthPt = nameSize.Width;
+                if (hasPostcode) totalWidthPt += gapPt + postcodeSize.Width;
 
                 // The name and postcode are centred as one group, so adding a postcode moves the
                 // name left by half of the gap plus the postcode width.
-                double nameBlockLeftPt = (widthMm * mmToPt - xrTotalWidthPt) / 2.0 + flagOffsetPt;
+                double nameBlockLeftPt = (widthMm * mmToPt - totalWidthPt) / 2.0 + flagOffsetPt;
                 double nameCenterX = nameBlockLeftPt + nameSize.Width / 2.0; // centre of name TextBlock
 
                 // 0.26458 mm is 1/96 inch, so DealerYPosition is read in 1/96-inch units; a
