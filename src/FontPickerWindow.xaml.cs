@@ -387,7 +387,7 @@ namespace BRIREREL
                 return 0;
 
             // Convert points to millimetres: 1pt = 0.352778mm
-            float fontSizePx = (float)(fontSizePt * 0.352778);
+            float fontSizeMm = (float)(fontSizePt * 0.352778);
 
             System.Drawing.FontStyle fontStyle = System.Drawing.FontStyle.Regular;
             if (bold) fontStyle |= System.Drawing.FontStyle.Bold;
@@ -399,7 +399,7 @@ namespace BRIREREL
             {
                 // The em size is passed in millimetres, matching the point-to-mm conversion above;
                 // a null family name becomes Arial.
-                using (var font = new System.Drawing.Font(fontFamilyName ?? "Arial", fontSizePx, fontStyle, System.Drawing.GraphicsUnit.Millimeter))
+                using (var font = new System.Drawing.Font(fontFamilyName ?? "Arial", fontSizeMm, fontStyle, System.Drawing.GraphicsUnit.Millimeter))
                 {
                     // First measure to determine required bitmap size
                     using (var measureBitmap = new System.Drawing.Bitmap(1, 1))
@@ -504,7 +504,7 @@ namespace BRIREREL
             catch (System.Exception)
             {
                 // Fallback to estimation if rendering fails
-                return (fontSizePx * 0.7);
+                return (fontSizeMm * 0.7);
             }
         }
 
