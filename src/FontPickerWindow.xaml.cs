@@ -436,10 +436,10 @@ namespace BRIREREL
                                 }
 
                                 // Find the first and last rows with dark pixels in the rendered text
-                                var bounds2 = new System.Drawing.Rectangle(0, 0, bitmapWidth, bitmapHeight);
+                                var bounds = new System.Drawing.Rectangle(0, 0, bitmapWidth, bitmapHeight);
                                 // The pixels are copied out and unlocked before scanning. Rows are
                                 // addressed by stride, which can be larger than width × 4.
-                                var bitmapData = bitmap.LockBits(bounds2, System.Drawing.Imaging.ImageLockMode.ReadOnly, bitmap.PixelFormat);
+                                var bitmapData = bitmap.LockBits(bounds, System.Drawing.Imaging.ImageLockMode.ReadOnly, bitmap.PixelFormat);
                                 int stride = bitmapData.Stride;
                                 int bytesPerPixel = 4;
                                 byte[] pixelData = new byte[stride * bitmapHeight];
