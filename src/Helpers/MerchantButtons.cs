@@ -76,7 +76,7 @@ namespace BRIREREL.Helpers
             catch (System.Exception ex)
             {
                 // A failure is reported to the user instead of escaping the click handler.
-                global::System.Windows.MessageBox.Show("Could not open the link: " + ex.Message, "Error", global::System.Windows.MessageBoxButton.OK, global::System.Windows.MessageBoxImage.Warning);
+                MessageBox.Show("Could not open the link: " + ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Warning);
             }
         }
     }
