@@ -123,13 +123,13 @@ namespace BRIREREL.Helpers
         }
 
         // Path data extraction is not supported, so no path data is returned
-        private static string? ConvertSvgToPathData(Svg.SvgDocument svgDoc)
+        private static string? ConvertSvgToPathData(SvgDocument svgDoc)
         {
             return null;
         }
 
         // Render a character as WPF geometry to a drawing context
-        public static void RenderCharacter(System.Windows.Media.DrawingContext dc, char character, double x, double y, double heightPx, double widthPx, string fontType = "Standard")
+        public static void RenderCharacter(DrawingContext dc, char character, double x, double y, double heightPx, double widthPx, string fontType = "Standard")
         {
             Geometry? geometry = GetCharacterGeometry(character, fontType);
             if (geometry == null)
@@ -155,7 +155,7 @@ namespace BRIREREL.Helpers
         }
 
         // Render character as bitmap (alternative approach for better quality)
-        public static void RenderCharacterAsBitmap(System.Windows.Media.DrawingContext dc, char character, double x, double y, double heightPx, double widthPx, string fontType = "Standard")
+        public static void RenderCharacterAsBitmap(DrawingContext dc, char character, double x, double y, double heightPx, double widthPx, string fontType = "Standard")
         {
             try
             {
@@ -190,11 +190,11 @@ namespace BRIREREL.Helpers
                     IntPtr handle = bitmap.GetHbitmap();
                     try
                     {
-                        System.Windows.Media.Imaging.BitmapSource bitmapSource = System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(
+                        BitmapSource bitmapSource = System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(
                             handle,
                             IntPtr.Zero,
                             Int32Rect.Empty,
-                            System.Windows.Media.Imaging.BitmapSizeOptions.FromEmptyOptions());
+                            BitmapSizeOptions.FromEmptyOptions());
 
                         // Draw to DrawingContext
                         dc.DrawImage(bitmapSource, new Rect(x, y, widthPx, heightPx));
