@@ -16,20 +16,20 @@ namespace BRIREREL
     public partial class OpenShowroomDialog : Window
     {
         private readonly DatabaseService _db;
-        private readonly BRIREREL.Helpers.ShowroomThumbnails _thumbnails;
-        private readonly BRIREREL.Services.ShowroomImageStore _images;
+        private readonly ShowroomThumbnails _thumbnails;
+        private readonly ShowroomImageStore _images;
         private bool _closed;
 
         public string SelectedGuid { get; private set; }
 
         public bool WantsNewDesign { get; private set; }
 
-        public OpenShowroomDialog(BRIREREL.Services.DatabaseService db, BRIREREL.Helpers.ShowroomThumbnails thumbnails = null, BRIREREL.Services.ShowroomImageStore images = null)
+        public OpenShowroomDialog(DatabaseService db, ShowroomThumbnails thumbnails = null, ShowroomImageStore images = null)
         {
             InitializeComponent();
             _db = db;
-            _thumbnails = thumbnails ?? new BRIREREL.Helpers.ShowroomThumbnails();
-            _images = images ?? new BRIREREL.Services.ShowroomImageStore(db);
+            _thumbnails = thumbnails ?? new ShowroomThumbnails();
+            _images = images ?? new ShowroomImageStore(db);
             Closed += delegate
             {
                 _closed = true;
@@ -39,8 +39,8 @@ namespace BRIREREL
 
         private void Reload()
         {
-            List<BRIREREL.Models.Showroom.ShowroomDesignSummary> summaries = _db.GetShowroomDesigns();
-            List<OpenShowroomDialog.DesignRow> rows = summaries.Select<BRIREREL.Models.Showroom.ShowroomDesignSummary, OpenShowroomDialog.DesignRow>((BRIREREL.Models.Showroom.ShowroomDesignSummary s) => new OpenShowroomDialog.DesignRow(s)).ToList();
+            List<ShowroomDesignSummary> summaries = _db.GetShowroomDesigns();
+            List<DesignRow> rows = summaries.Select<ShowroomDesignSummary, DesignRow>((ShowroomDesignSummary s) => new DesignRow(s)).ToList();
             DesignList.ItemsSource = rows;
             // Selecting the first row raises SelectionChanged, which enables Open and Delete. With
             // no designs both stay disabled, as set in the XAML.
@@ -55,14 +55,14 @@ namespace BRIREREL
             _thumbnails.Prune(summaries);
         }
 
-        public async Task FillPreviewsAsync(List<OpenShowroomDialog.DesignRow> rows, bool yieldToWindow = true)
+        public async Task FillPreviewsAsync(List<DesignRow> rows, bool yieldToWindow = true)
         {
-            List<OpenShowroomDialog.DesignRow>.Enumerator enumerator = rows.GetEnumerator();
+            List<DesignRow>.Enumerator enumerator = rows.GetEnumerator();
             try
             {
                 while (enumerator.MoveNext())
                 {
-                    OpenShowroomDialog.DesignRow row = enumerator.Current;
+                    DesignRow row = enumerator.Current;
                     if (yieldToWindow)
                     {
                         // Background priority lets the window render and handle input between
@@ -82,7 +82,7 @@ namespace BRIREREL
                         BitmapSource cached = _thumbnails.TryGetCached(row.Summary);
                         if (cached == null)
                         {
-                            BRIREREL.Models.Showroom.ShowroomDocument doc2 = _db.LoadShowroomDesign(row.Summary.Guid);
+                            ShowroomDocument doc2 = _db.LoadShowroomDesign(row.Summary.Guid);
                             if (doc2 != null)
                             {
                                 cached = _thumbnails.Create(row.Summary, doc2, (string hash) => _images.Load(hash));
@@ -106,7 +106,7 @@ namespace BRIREREL
 
         private void DesignList_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            bool has = DesignList.SelectedItem is OpenShowroomDialog.DesignRow;
+            bool has = DesignList.SelectedItem is DesignRow;
             OpenButton.IsEnabled = has;
             DeleteButton.IsEnabled = has;
         }
@@ -115,7 +115,7 @@ namespace BRIREREL
         {
             // Opens only when the double-click lands on an item row, so double-clicking blank
             // space does not open whatever happens to be selected.
-            if (DesignList.SelectedItem is OpenShowroomDialog.DesignRow && e.OriginalSource is FrameworkElement fe && fe.DataContext is OpenShowroomDialog.DesignRow)
+            if (DesignList.SelectedItem is DesignRow && e.OriginalSource is FrameworkElement fe && fe.DataContext is DesignRow)
             {
                 Open_Click(sender, e);
             }
@@ -123,7 +123,7 @@ namespace BRIREREL
 
         private void Open_Click(object sender, RoutedEventArgs e)
         {
-            BRIREREL.Models.Showroom.ShowroomDesignSummary summary = ((DesignList.SelectedItem as OpenShowroomDialog.DesignRow) ?. Summary);
+            ShowroomDesignSummary summary = ((DesignList.SelectedItem as DesignRow) ?. Summary);
             if (summary == null)
             {
                 return;
@@ -144,7 +144,7 @@ namespace BRIREREL
 
         private void Delete_Click(object sender, RoutedEventArgs e)
         {
-            BRIREREL.Models.Showroom.ShowroomDesignSummary summary = ((DesignList.SelectedItem as OpenShowroomDialog.DesignRow) ?. Summary);
+            ShowroomDesignSummary summary = ((DesignList.SelectedItem as DesignRow) ?. Summary);
             if (summary == null)
             {
                 return;
@@ -177,7 +177,7 @@ namespace BRIREREL
                 }
             }
 
-            public DesignRow(BRIREREL.Models.Showroom.ShowroomDesignSummary summary)
+            public DesignRow(ShowroomDesignSummary summary)
             {
                 this.Summary = summary;
             }
