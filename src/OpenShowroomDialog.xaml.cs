@@ -40,7 +40,7 @@ namespace BRIREREL
         private void Reload()
         {
             List<ShowroomDesignSummary> summaries = _db.GetShowroomDesigns();
-            List<DesignRow> rows = summaries.Select<ShowroomDesignSummary, DesignRow>((ShowroomDesignSummary s) => new DesignRow(s)).ToList();
+            List<DesignRow> rows = summaries.Select(s => new DesignRow(s)).ToList();
             DesignList.ItemsSource = rows;
             // Selecting the first row raises SelectionChanged, which enables Open and Delete. With
             // no designs both stay disabled, as set in the XAML.
@@ -85,7 +85,7 @@ namespace BRIREREL
                             ShowroomDocument doc2 = _db.LoadShowroomDesign(row.Summary.Guid);
                             if (doc2 != null)
                             {
-                                cached = _thumbnails.Create(row.Summary, doc2, (string hash) => _images.Load(hash));
+                                cached = _thumbnails.Create(row.Summary, doc2, hash => _images.Load(hash));
                             }
                         }
                         row.Thumbnail = cached;
