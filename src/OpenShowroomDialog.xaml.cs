@@ -82,10 +82,10 @@ namespace BRIREREL
                         BitmapSource cached = _thumbnails.TryGetCached(row.Summary);
                         if (cached == null)
                         {
-                            ShowroomDocument doc2 = _db.LoadShowroomDesign(row.Summary.Guid);
-                            if (doc2 != null)
+                            ShowroomDocument doc = _db.LoadShowroomDesign(row.Summary.Guid);
+                            if (doc != null)
                             {
-                                cached = _thumbnails.Create(row.Summary, doc2, hash => _images.Load(hash));
+                                cached = _thumbnails.Create(row.Summary, doc, hash => _images.Load(hash));
                             }
                         }
                         row.Thumbnail = cached;
