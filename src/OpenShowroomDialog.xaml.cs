@@ -123,7 +123,7 @@ namespace BRIREREL
 
         private void Open_Click(object sender, RoutedEventArgs e)
         {
-            ShowroomDesignSummary summary = ((DesignList.SelectedItem as DesignRow) ?. Summary);
+            ShowroomDesignSummary summary = (DesignList.SelectedItem as DesignRow)?.Summary;
             if (summary == null)
             {
                 return;
@@ -131,7 +131,7 @@ namespace BRIREREL
             SelectedGuid = summary.Guid;
             // Closes the modal dialog with true; the caller reads SelectedGuid. Cancel leaves
             // SelectedGuid null and WantsNewDesign false.
-            base.DialogResult = true;
+            DialogResult = true;
         }
 
         private void New_Click(object sender, RoutedEventArgs e)
@@ -139,12 +139,12 @@ namespace BRIREREL
             // Also returns true, with SelectedGuid left null, so callers must check WantsNewDesign
             // before SelectedGuid.
             WantsNewDesign = true;
-            base.DialogResult = true;
+            DialogResult = true;
         }
 
         private void Delete_Click(object sender, RoutedEventArgs e)
         {
-            ShowroomDesignSummary summary = ((DesignList.SelectedItem as DesignRow) ?. Summary);
+            ShowroomDesignSummary summary = (DesignList.SelectedItem as DesignRow)?.Summary;
             if (summary == null)
             {
                 return;
@@ -179,7 +179,7 @@ namespace BRIREREL
 
             public DesignRow(ShowroomDesignSummary summary)
             {
-                this.Summary = summary;
+                Summary = summary;
             }
         }
     }
