@@ -840,7 +840,7 @@ namespace BRIREREL
 
         /// Brings files or a clipboard picture into the design one after another. When a position
         /// is given, each picture is placed a little further along so they do not stack exactly.
-        private async void ImportAndAdd(IEnumerable<string> paths, System.Windows.Media.Imaging.BitmapSource bitmap = null,
+        private async void ImportAndAdd(IEnumerable<string> paths, BitmapSource bitmap = null,
             Point? centre = null)
         {
             // Problems are collected and shown in one box at the end rather than one per file, and
@@ -1039,7 +1039,7 @@ namespace BRIREREL
             // A round trip through JSON gives a separate object graph. A null result throws rather
             // than handing back nothing.
             return ShowroomDocument.FromJson(doc.ToJson())
-                ?? throw new System.InvalidOperationException("The design could not be copied.");
+                ?? throw new InvalidOperationException("The design could not be copied.");
         }
 
         private static string SafeFileName(string name)
