@@ -1354,13 +1354,13 @@ namespace BRIREREL
             DesignSurface.Focus();
         }
 
-        private void SnapCheckBox_Changed(object sender, RoutedEventArgs e)
+        private void SnapToggle_Changed(object sender, RoutedEventArgs e)
         {
-            // SnapCheckBox starts checked and is declared before DesignSurface, so this first runs
+            // SnapToggle starts checked and is declared before DesignSurface, so this first runs
             // while DesignSurface is still null.
             if (DesignSurface != null)
             {
-                DesignSurface.SnapEnabled = SnapCheckBox.IsChecked == true;
+                DesignSurface.SnapEnabled = SnapToggle.IsChecked == true;
             }
         }
 
