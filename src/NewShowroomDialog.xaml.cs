@@ -194,7 +194,7 @@ public partial class NewShowroomDialog : Window
         double renderHeight = CardWidth * Math.Clamp(size.HeightMm / size.WidthMm, 0.15, 1.4);
         // 300 divided by the width in inches. 520 mm is 20.5 in, which gives about 14.7 dpi and
         // roughly 300 dots across. The result is kept between 10 and 200.
-        double dpi = Math.Clamp(300 / (size.WidthMm / 25.4), 10, CardWidth);
+        double dpi = Math.Clamp(300 / (size.WidthMm / 25.4), 10, 200);
 
         foreach (var card in cards)
         {
