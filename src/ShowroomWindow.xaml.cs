@@ -17,7 +17,6 @@ using BRIREREL.Controls;
 using BRIREREL.Helpers;
 using BRIREREL.Models.Showroom;
 using BRIREREL.Services;
-using DatabaseService = BRIREREL.Services.DatabaseService;
 
 namespace BRIREREL
 {
