@@ -561,9 +561,9 @@ public sealed class ShowroomCanvas : FrameworkElement
             foreach (var (element, start) in _dragged) ShowroomGroupTransform.ScaleAbout(element, start, anchor, scale);
             return;
         }
-        var (el, snap) = _dragged[0];
+        var (el, snapshot) = _dragged[0];
         // Pictures and QR codes keep their shape from a corner, anything else with Shift; only a line may go flat.
-        var box = ShowroomGeometry.ResizeFromHandle(snap.Box, snap.Rotation, _hx, _hy, mm,
+        var box = ShowroomGeometry.ResizeFromHandle(snapshot.Box, snapshot.Rotation, _hx, _hy, mm,
             shift || el is ImageElement or QrElement, el is LineElement ? 0 : 0.5);
         (el.X, el.Y, el.Width, el.Height) = (box.X, box.Y, box.Width, box.Height);
         if (el is TextElement text) ShowroomRenderer.AutoSizeText(text);
