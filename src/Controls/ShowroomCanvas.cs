@@ -861,7 +861,7 @@ public sealed class ShowroomCanvas : FrameworkElement
         foreach (var handle in CropHandles(image))
         {
             var at = PlateToCanvas(handle.Mm);
-            dc.DrawRectangle(Brushes.White, CropPen, new Rect(at.X - 4, at.Y - 4, 8, 8));
+            dc.DrawRectangle(Brushes.White, CropPen, new Rect(at.X - HandlePx, at.Y - HandlePx, 2 * HandlePx, 2 * HandlePx));
         }
     }
 
