@@ -307,7 +307,7 @@ public partial class ShowroomPropertiesPanel : UserControl
         // A stored level that matches no tag shows the second item, Medium.
         QrEccBox.SelectedItem = QrEccBox.Items.OfType<ComboBoxItem>()
             .FirstOrDefault(i => (string)i.Tag == first.ErrorCorrection)
-            ?? (object)QrEccBox.Items[1];
+            ?? QrEccBox.Items[1];
         // A null module grid means the content does not fit at that level, and one such code is
         // enough to show the warning.
         QrWarning.Visibility = codes.Any(c => ShowroomRenderer.QrModules(c) == null)
@@ -481,7 +481,7 @@ public partial class ShowroomPropertiesPanel : UserControl
         GradientPicker.SelectedColorHex = ValidHex(sample?.Colour2, "#000000");
         GradientKindBox.SelectedItem = GradientKindBox.Items.OfType<ComboBoxItem>()
             .FirstOrDefault(i => (string)i.Tag == (sample?.Kind ?? "Linear"))
-            ?? (object)GradientKindBox.Items[0];
+            ?? GradientKindBox.Items[0];
 
         ShadowNoneCheck.IsChecked = targets.All(t => string.IsNullOrWhiteSpace(t.ShadowColour));
         ShadowPicker.SelectedColorHex = ValidHex(
