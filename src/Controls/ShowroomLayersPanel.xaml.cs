@@ -206,7 +206,7 @@ public partial class ShowroomLayersPanel : UserControl
         // Content inside text is not a Visual, so it is walked through the logical tree, as in IsOverToggle.
         while (source != null && source is not ListBoxItem)
             source = source is Visual || source is System.Windows.Media.Media3D.Visual3D
-                ? VisualTreeHelper.GetParent(source) : System.Windows.LogicalTreeHelper.GetParent(source);
+                ? VisualTreeHelper.GetParent(source) : LogicalTreeHelper.GetParent(source);
         return source as ListBoxItem;
     }
 
@@ -219,9 +219,9 @@ public partial class ShowroomLayersPanel : UserControl
             if (source is System.Windows.Controls.Primitives.ToggleButton) return true;
             // VisualTreeHelper.GetParent takes only a Visual or Visual3D, so other elements, such
             // as content inside text, are walked through the logical tree.
-            source = source is System.Windows.Media.Visual || source is System.Windows.Media.Media3D.Visual3D
+            source = source is Visual || source is System.Windows.Media.Media3D.Visual3D
                 ? VisualTreeHelper.GetParent(source)
-                : System.Windows.LogicalTreeHelper.GetParent(source);
+                : LogicalTreeHelper.GetParent(source);
         }
         return false;
     }
@@ -237,11 +237,11 @@ public partial class ShowroomLayersPanel : UserControl
 
     private sealed class LayerRow : INotifyPropertyChanged
     {
-        private readonly System.Action _changed;
+        private readonly Action _changed;
 
         public ShowroomElement Element { get; }
 
-        public LayerRow(ShowroomElement element, System.Action changed)
+        public LayerRow(ShowroomElement element, Action changed)
         {
             Element = element;
             _changed = changed;
