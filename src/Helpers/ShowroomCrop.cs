@@ -32,8 +32,8 @@ public static class ShowroomCrop
         var full = FullSize(image);
         // This point is the top-left of the kept rect, made of the cropped-off left and top
         // margins. With a full width of 100 and CropLeft 0.25, it starts at X 25.
-        var centre = new System.Windows.Point(image.CropLeft * full.Width, image.CropTop * full.Height);
-        return new System.Windows.Rect(centre.X, centre.Y, image.Width, image.Height);
+        var topLeft = new System.Windows.Point(image.CropLeft * full.Width, image.CropTop * full.Height);
+        return new System.Windows.Rect(topLeft.X, topLeft.Y, image.Width, image.Height);
     }
 
     /// <summary>A point on the artwork as originally laid out, in the design's world space.</summary>
