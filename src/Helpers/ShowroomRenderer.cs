@@ -226,8 +226,8 @@ public static class ShowroomRenderer
             var full = ShowroomCrop.FullSize(image);
             // Adjustments are applied at the uncropped image size in device pixels, falling back
             // to the 96-DPI rate when no device rate is given.
-            var dpi = options.DevicePixelsPerMm > 0 ? options.DevicePixelsPerMm : DipsPerMm;
-            source = ShowroomImageAdjuster.Prepare(source, adjustments, full.Width * dpi, full.Height * dpi);
+            var pxPerMm = options.DevicePixelsPerMm > 0 ? options.DevicePixelsPerMm : DipsPerMm;
+            source = ShowroomImageAdjuster.Prepare(source, adjustments, full.Width * pxPerMm, full.Height * pxPerMm);
         }
 
         // Image placed in its own box, cropped from within. Mask clips to the box.
