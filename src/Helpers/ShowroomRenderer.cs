@@ -670,12 +670,12 @@ public static class ShowroomRenderer
     {
         var info = MeasureArc(text);
         if (info == null) return null;
-        double oRadius = info.Radius, oSagitta = info.Sagitta, oBaseline = info.Baseline;
+        double radius = info.Radius, sagitta = info.Sagitta, baseline = info.Baseline;
         bool down = text.ArcDegrees < 0;
         // Top of the arc at the box's horizontal centre; the circle's centre sits one radius below it
         // for an up-curve, or one radius above for a down-curve.
-        var centre = new Point(box.X + box.Width / 2, box.Y + (down ? oSagitta : 0) + oBaseline);
-        var anchor = new Point(centre.X, down ? centre.Y - oRadius : centre.Y + oRadius);
+        var centre = new Point(box.X + box.Width / 2, box.Y + (down ? sagitta : 0) + baseline);
+        var anchor = new Point(centre.X, down ? centre.Y - radius : centre.Y + radius);
         var typeface = TypefaceOf(text);
         var result = new GeometryGroup { FillRule = FillRule.Nonzero };
         // Starting at minus half the total centres the run on the top of the arc.
@@ -684,17 +684,17 @@ public static class ShowroomRenderer
         {
             // Each letter's angle is taken at its midpoint: arc length along the circle divided by
             // the radius.
-            var angle = (walked + width / 2) / oRadius;
+            var angle = (walked + width / 2) / radius;
             walked += width;
             // Angle is measured from "up", positive to the right. The point sits on a circle of
             // radius r around `anchor`, so x = cx + r·sin φ and
             // y = anchor.y ∓ r·cos φ with the sign set by the curve's direction.
             var position = down
-                ? new Point(anchor.X + oRadius * Math.Sin(angle), anchor.Y + oRadius * Math.Cos(angle))
-                : new Point(anchor.X + oRadius * Math.Sin(angle), anchor.Y - oRadius * Math.Cos(angle));
+                ? new Point(anchor.X + radius * Math.Sin(angle), anchor.Y + radius * Math.Cos(angle))
+                : new Point(anchor.X + radius * Math.Sin(angle), anchor.Y - radius * Math.Cos(angle));
             // The glyph is built with its baseline centre at the origin, then rotated by ±angle
             // and moved onto the arc.
-            var glyph = Letter(letter, text, typeface).BuildGeometry(new Point(-width / 2, -oBaseline));
+            var glyph = Letter(letter, text, typeface).BuildGeometry(new Point(-width / 2, -baseline));
             // Blank glyphs such as spaces have no outline, but their width has already been
             // walked, so the gap stays.
             if (glyph == null || glyph.IsEmpty()) continue;
