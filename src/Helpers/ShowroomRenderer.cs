@@ -674,8 +674,8 @@ public static class ShowroomRenderer
         bool down = text.ArcDegrees < 0;
         // Top of the arc at the box's horizontal centre; the circle's centre sits one radius below it
         // for an up-curve, or one radius above for a down-curve.
-        var centre = new Point(box.X + box.Width / 2, box.Y + (down ? sagitta : 0) + baseline);
-        var anchor = new Point(centre.X, down ? centre.Y - radius : centre.Y + radius);
+        var apex = new Point(box.X + box.Width / 2, box.Y + (down ? sagitta : 0) + baseline);
+        var anchor = new Point(apex.X, down ? apex.Y - radius : apex.Y + radius);
         var typeface = TypefaceOf(text);
         var result = new GeometryGroup { FillRule = FillRule.Nonzero };
         // Starting at minus half the total centres the run on the top of the arc.
