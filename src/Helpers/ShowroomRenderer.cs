@@ -592,8 +592,7 @@ public static class ShowroomRenderer
     internal static Geometry? TextGeometry(TextElement text, Rect box)
     {
         if (text.IsArc) return ArcGeometry(text, box);
-        var ft = BuildFormattedText(text);
-        return ft?.BuildGeometry(box.TopLeft);
+        return BuildFormattedText(text)?.BuildGeometry(box.TopLeft);
     }
 
     /// <summary>
