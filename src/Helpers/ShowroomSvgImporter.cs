@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Xml;
-using OsSvg = Svg.SvgDocument;
 
 namespace BRIREREL.Helpers
 {
@@ -42,7 +41,7 @@ namespace BRIREREL.Helpers
                 // below reports as an unreadable SVG.
                 string safeSvg = Sanitise(svgText);
                 using MemoryStream stream = new(System.Text.Encoding.UTF8.GetBytes(safeSvg));
-                OsSvg document = OsSvg.Open<OsSvg>(stream);
+                Svg.SvgDocument document = Svg.SvgDocument.Open<Svg.SvgDocument>(stream);
                 System.Drawing.SizeF source = document.GetDimensions();
                 // A zero, negative or NaN size would make the stretch below infinite or NaN, so it
                 // is rejected with a message of its own.
