@@ -101,7 +101,7 @@ namespace BRIREREL.Helpers
             // Prohibiting DTDs rules out entity expansion. With no resolver, no external resource
             // is fetched while the markup is parsed.
             XmlReaderSettings readerSettings = new() { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null };
-            using System.Xml.XmlReader reader = System.Xml.XmlReader.Create(new StringReader(svgText), readerSettings);
+            using XmlReader reader = XmlReader.Create(new StringReader(svgText), readerSettings);
             System.Xml.Linq.XDocument document = System.Xml.Linq.XDocument.Load(reader);
             // The lists are copied with ToList before anything is removed, because removing nodes
             // while enumerating the live tree would disturb the enumeration.
