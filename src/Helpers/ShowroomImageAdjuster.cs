@@ -71,13 +71,13 @@ public static class ShowroomImageAdjuster
         // Work at a pyramid level only when the picture would otherwise be
         // sampled far larger than it is drawn, which is the whole point of
         // avoiding per-pixel work on a full-resolution image.
-        var levelWidth = Math.Pow(2, Math.Ceiling(Math.Log2(target)));
+        var levelLongest = Math.Pow(2, Math.Ceiling(Math.Log2(target)));
         // The level is the drawn size rounded up to a power of two: drawn at 300 px gives 512, so
         // a 4000 px photo is processed at 512.
-        var useLevel = levelWidth < longest * 0.75;
+        var useLevel = levelLongest < longest * 0.75;
         // The record's text form lists every setting, so equal settings at the same working size
         // share one entry.
-        var key = $"{adjustments}|{(useLevel ? levelWidth : longest)}";
+        var key = $"{adjustments}|{(useLevel ? levelLongest : longest)}";
 
         lock (Cache)
         {
@@ -90,7 +90,7 @@ public static class ShowroomImageAdjuster
             BitmapSource working = bitmap;
             if (useLevel)
             {
-                var scale = levelWidth / longest;
+                var scale = levelLongest / longest;
                 var resized = new TransformedBitmap(bitmap, new ScaleTransform(scale, scale));
                 resized.Freeze();
                 working = resized;
