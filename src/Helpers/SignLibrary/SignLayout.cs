@@ -191,7 +191,7 @@ public static class SignLayout
                 {
                     // For a side of 100 the ring is 11, and the bar is 82.4 long and 9.9 thick,
                     // centred on the box before it is turned.
-                    var rodLength = side - ring * OblongRatio;
+                    var rodLength = side - ring * 1.6;
                     var rodThickness = ring * 0.9;
                     parts.Add(new RectElement
                     {
