@@ -161,8 +161,7 @@ public static class SignLayout
             && area.Width / area.Height is >= 1.4)
         {
             // The long variant fills the whole area unsquared, since its path is drawn wide.
-            var long1 = Symbol(sign.Symbol + "-long", area, palette.Symbol, sign);
-            parts.Add(long1);
+            parts.Add(Symbol(sign.Symbol + "-long", area, palette.Symbol, sign));
             Finish(doc, parts, group);
             return;
         }
