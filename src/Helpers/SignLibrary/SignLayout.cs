@@ -206,11 +206,11 @@ public static class SignLayout
             case SignStyle.Warning:
                 parts.Add(Shape("triangle", "Triangle", box, palette.Triangle));
                 parts.Add(Shape("triangle-inner", "Triangle panel", box, palette.TriangleInner));
-                var symbol = side * 0.4;
+                var symbolSide = side * 0.4;
                 // The symbol is 40% of the side and starts 43% down, so it sits in the wide lower
                 // part of the triangle.
-                var panel = new Rect(box.X + (side - symbol) / 2, box.Y + side * 0.43, symbol, symbol);
-                parts.Add(Content(sign, panel, palette.Symbol));
+                var symbolBox = new Rect(box.X + (side - symbolSide) / 2, box.Y + side * 0.43, symbolSide, symbolSide);
+                parts.Add(Content(sign, symbolBox, palette.Symbol));
                 break;
 
             case SignStyle.Mandatory:
