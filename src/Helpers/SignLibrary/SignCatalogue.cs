@@ -277,7 +277,7 @@ namespace BRIREREL.Helpers.SignLibrary
             // ---- Directing people around a site ----------------------------
 
             // Each of these comes as a pair, pointing right and left.
-            foreach (var place in new[]
+            foreach (var (key, label) in new[]
             {
                 ("reception", "RECEPTION"),
                 ("toilets", "TOILETS"),
@@ -295,16 +295,16 @@ namespace BRIREREL.Helpers.SignLibrary
                 // character upper and lowering the rest, so "GOODS IN" becomes "Goods in". The
                 // label must not be empty, since index 0 is read without a check; a one-letter
                 // label is fine because Substring(1) then gives an empty string.
-                var title = char.ToUpperInvariant(place.Item2[0]) + place.Item2.Substring(1).ToLowerInvariant();
+                var title = char.ToUpperInvariant(label[0]) + label.Substring(1).ToLowerInvariant();
                 // Ids made here always end in "-right" or "-left", so they never clash with the
                 // plain "toilets" and "waiting-area" signs added after the loop. The right-hand
                 // sign puts the arrow on the right. The left-hand one mirrors the arrow and leaves
                 // SymbolOnRight unset, the same pattern as the car park, this way and way out
                 // pairs.
-                s.Add(new SignTemplate(place.Item1 + "-right", title + " (right)", SignCategory.Directions, SignStyle.Plain,
-                    Wrap(place.Item2)) { Symbol = "arrow", SymbolOnRight = true });
-                s.Add(new SignTemplate(place.Item1 + "-left", title + " (left)", SignCategory.Directions, SignStyle.Plain,
-                    Wrap(place.Item2)) { Symbol = "arrow", SymbolMirror = true });
+                s.Add(new SignTemplate(key + "-right", title + " (right)", SignCategory.Directions, SignStyle.Plain,
+                    Wrap(label)) { Symbol = "arrow", SymbolOnRight = true });
+                s.Add(new SignTemplate(key + "-left", title + " (left)", SignCategory.Directions, SignStyle.Plain,
+                    Wrap(label)) { Symbol = "arrow", SymbolMirror = true });
             }
 
             // This id has no suffix; the loop above made only "toilets-right" and "toilets-left",
