@@ -26,16 +26,16 @@ namespace BRIREREL.Models.Showroom
         private long _totalChars;
         public long TotalChars => _totalChars;
 
-        public int Count => this._states.Count;
-        public bool CanUndo => this._index > 0;
-        public bool CanRedo => this._index >= 0 && (this._index < this._states.Count - 1);
+        public int Count => _states.Count;
+        public bool CanUndo => _index > 0;
+        public bool CanRedo => _index >= 0 && (_index < _states.Count - 1);
 
         public void Reset(ShowroomDocument? doc)
         {
-            this._states.Clear();
-            this._totalChars = 0;
-            this._index = -1;
-            if (doc is not null) this.Push(doc);
+            _states.Clear();
+            _totalChars = 0;
+            _index = -1;
+            if (doc is not null) Push(doc);
         }
 
         /// <summary>
@@ -45,33 +45,33 @@ namespace BRIREREL.Models.Showroom
         public void Push(ShowroomDocument doc)
         {
             var json = doc.ToJson();
-            if (this._index >= 0 && Normalise(this._states[this._index]) == Normalise(json)) return;
-            while (this._index < this._states.Count - 1)
+            if (_index >= 0 && Normalise(_states[_index]) == Normalise(json)) return;
+            while (_index < _states.Count - 1)
             {
-                this._totalChars -= this._states[this._states.Count - 1].Length;
-                this._states.RemoveAt(this._states.Count - 1);
+                _totalChars -= _states[_states.Count - 1].Length;
+                _states.RemoveAt(_states.Count - 1);
             }
-            this._states.Add(json);
-            this._totalChars += json.Length;
+            _states.Add(json);
+            _totalChars += json.Length;
             // At least the newest state is always kept, even when it alone exceeds MaxTotalChars.
             // The limits count UTF-16 characters, not bytes.
-            while (this._states.Count > 1 &&
-                   (this._states.Count > MaxStates || this._totalChars > MaxTotalChars))
+            while (_states.Count > 1 &&
+                   (_states.Count > MaxStates || _totalChars > MaxTotalChars))
             {
-                this._totalChars -= this._states[0].Length;
-                this._states.RemoveAt(0);
+                _totalChars -= _states[0].Length;
+                _states.RemoveAt(0);
             }
-            this._index = this._states.Count - 1;
+            _index = _states.Count - 1;
         }
 
         /// <summary>
         /// Each call returns a fresh document parsed from the stored JSON.
         /// </summary>
         public ShowroomDocument? Undo() =>
-            this.CanUndo ?ShowroomDocument.FromJson(this._states[--this._index]) : null;
+            CanUndo ? ShowroomDocument.FromJson(_states[--_index]) : null;
 
         public ShowroomDocument? Redo() =>
-            this.CanRedo ?ShowroomDocument.FromJson(this._states[++this._index]) : null;
+            CanRedo ? ShowroomDocument.FromJson(_states[++_index]) : null;
         /// <summary>
         /// Strips the updatedAt pair and any comma that follows it.
         /// </summary>
