@@ -9,7 +9,7 @@ namespace BRIREREL.Models.Showroom
     public class ShowroomDesignRecord
     {
         [BsonId]
-        public LiteDB.ObjectId Id { get; set; } = ObjectId.Empty;
+        public ObjectId Id { get; set; } = ObjectId.Empty;
         public string Guid { get; set; } = "";
         public string OwnerEmail { get; set; } = "";
         public string Name { get; set; } = "";

@@ -12,7 +12,7 @@ namespace BRIREREL.Models.Showroom
     public class ShowroomDraftRecord
     {
         [BsonId]
-        public LiteDB.ObjectId Id { get; set; } = ObjectId.Empty;
+        public ObjectId Id { get; set; } = ObjectId.Empty;
         public string OwnerEmail { get; set; } = "";
         public string Guid { get; set; } = "";
         public string Name { get; set; } = "";
