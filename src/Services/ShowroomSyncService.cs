@@ -104,10 +104,9 @@ public sealed class ShowroomSyncService
             var remoteByGuid = remote.GroupBy(d => d.Guid)
                 .ToDictionary(g => g.Key, g => g.OrderByDescending(d => d.UpdatedAtUtc).First());
 
-            var localAll = _db.GetShowroomSyncRecords();
             // The same rule applies to local records: one record per guid, the most recently
             // updated.
-            var localByGuid = localAll.GroupBy(r => r.Guid)
+            var localByGuid = _db.GetShowroomSyncRecords().GroupBy(r => r.Guid)
                 .ToDictionary(g => g.Key, g => g.OrderByDescending(r => r.UpdatedAt).First());
 
             // The union of both sides' guids means signs found on only one side are visited too.
