@@ -322,7 +322,7 @@ public sealed class ShowroomSyncService
         result.Pushed++;
 
         if (put.MissingImages.Count > 0)
-            result.Errors.Add((local.Name) + $": {put.MissingImages.Count} picture(s) are not on the server and not on this PC either.");
+            result.Errors.Add(local.Name + $": {put.MissingImages.Count} picture(s) are not on the server and not on this PC either.");
     }
 
     private async Task PullAsync(RemoteDesignSummary remote, ShowroomDesignRecord? local,
