@@ -67,14 +67,14 @@ namespace BRIREREL.Models.Showroom
 
         // ---- Serialise/deserialise helpers ---------------------------
 
-        /// <summary>Serialise to canonical .spdesign JSON.</summary>
+        /// <summary>Serialise to canonical .spd JSON.</summary>
         public string ToJson()
         {
             return JsonSerializer.Serialize(this, JsonOptions);
         }
 
         /// <summary>
-        /// Parse a .spdesign JSON string into a document and sanitise it.
+        /// Parse a .spd JSON string into a document and sanitise it.
         /// Returns null when the JSON deserialises to null.
         /// </summary>
         public static ShowroomDocument FromJson(string json)
