@@ -1396,7 +1396,7 @@ namespace BRIREREL
                             // character followed by a space. The space itself adds spaceGapMm.
                             // With the fallback sizes, "AB1" is 50 + 11 + 50 + 11 + 14 = 136 mm
                             // and "A B" is 50 + 33 + 50 = 133 mm.
-                            if (!isLast && next != 32)
+                            if (!isLast && next != ' ')
                                 lineWidth += charGapPx;
                         }
                     }
@@ -1756,7 +1756,7 @@ namespace BRIREREL
                             SvgCharacterWpfHelper.RenderCharacterAsBitmap(dc, c, xStart, y, charHeightPx, charWidthPx, fontKey);
                             xStart += charWidthPx;
 
-                            if (!isLast && next != 32)
+                            if (!isLast && next != ' ')
                                 xStart += charGapPx;
                         }
                     }
@@ -2598,7 +2598,7 @@ namespace BRIREREL
                         {
                             double charWidth = (c == '1' || c == 'I' || c == 'i') ? narrowCharWidthMm : charWidthMm;
                             lineWidth += charWidth;
-                            if (!isLast && next != 32)
+                            if (!isLast && next != ' ')
                                 lineWidth += charGapMm;
                         }
                     }
