@@ -1043,7 +1043,7 @@ namespace BRIREREL
             settingsDialog.ShowDialog();
         }
 
-        #region New Feature Event Handlers
+        #region Border and Flag Event Handlers
 
         private void BorderCheckboxFront_Changed(object sender, RoutedEventArgs e)
         {
