@@ -39,7 +39,7 @@ namespace BRIREREL
             }
             catch (Exception ex)
             {
-                MessageBox.Show("Error loading printer information: " + ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
+                MessageBox.Show("Error loading printer information: " + ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
             }
             finally
             {
