@@ -57,50 +57,41 @@ namespace BRIREREL
 
         public async Task FillPreviewsAsync(List<DesignRow> rows, bool yieldToWindow = true)
         {
-            List<DesignRow>.Enumerator enumerator = rows.GetEnumerator();
-            try
+            foreach (DesignRow row in rows)
             {
-                while (enumerator.MoveNext())
+                if (yieldToWindow)
                 {
-                    DesignRow row = enumerator.Current;
-                    if (yieldToWindow)
-                    {
-                        // Background priority lets the window render and handle input between
-                        // thumbnails, so each row's preview appears as soon as it is built.
-                        await Dispatcher.Yield(DispatcherPriority.Background);
-                    }
-                    // Checked after the yield because the dialog may have closed while waiting;
-                    // stops building previews nobody will see.
-                    if (_closed)
-                    {
-                        break;
-                    }
-                    try
-                    {
-                        // The full design is loaded only on a cache miss. A design that no longer
-                        // loads leaves the thumbnail null, so the row shows an empty frame.
-                        BitmapSource cached = _thumbnails.TryGetCached(row.Summary);
-                        if (cached == null)
-                        {
-                            ShowroomDocument doc = _db.LoadShowroomDesign(row.Summary.Guid);
-                            if (doc != null)
-                            {
-                                cached = _thumbnails.Create(row.Summary, doc, hash => _images.Load(hash));
-                            }
-                        }
-                        row.Thumbnail = cached;
-                    }
-                    catch (Exception ex)
-                    {
-                        // One broken design must not stop the remaining previews, so the failure
-                        // is only logged as a warning.
-                        _db.WriteLog("Showroom preview failed for " + row.Summary.Guid + ": " + ex.Message, "Warning", "Showroom");
-                    }
+                    // Background priority lets the window render and handle input between
+                    // thumbnails, so each row's preview appears as soon as it is built.
+                    await Dispatcher.Yield(DispatcherPriority.Background);
                 }
-            }
-            finally
-            {
-                enumerator.Dispose();
+                // Checked after the yield because the dialog may have closed while waiting;
+                // stops building previews nobody will see.
+                if (_closed)
+                {
+                    break;
+                }
+                try
+                {
+                    // The full design is loaded only on a cache miss. A design that no longer
+                    // loads leaves the thumbnail null, so the row shows an empty frame.
+                    BitmapSource cached = _thumbnails.TryGetCached(row.Summary);
+                    if (cached == null)
+                    {
+                        ShowroomDocument doc = _db.LoadShowroomDesign(row.Summary.Guid);
+                        if (doc != null)
+                        {
+                            cached = _thumbnails.Create(row.Summary, doc, hash => _images.Load(hash));
+                        }
+                    }
+                    row.Thumbnail = cached;
+                }
+                catch (Exception ex)
+                {
+                    // One broken design must not stop the remaining previews, so the failure
+                    // is only logged as a warning.
+                    _db.WriteLog("Showroom preview failed for " + row.Summary.Guid + ": " + ex.Message, "Warning", "Showroom");
+                }
             }
         }
 
