@@ -96,7 +96,7 @@ namespace BRIREREL
 
         private string GetPlateDisplayName(RegistrationPlateTemplate template)
         {
-            // Check if this is a new deal-based template (has plate IDs)
+            // Check if this is a new dual-plate template (has plate IDs)
             if (template.FrontPlateTemplateId != 0 || template.RearPlateTemplateId != 0)
             {
                 // An id with no matching plate template shows as "None". For example, front id 3
@@ -117,10 +117,10 @@ namespace BRIREREL
         
         private object GetBorderDisplayText(RegistrationPlateTemplate template)
         {
-            // Check if this is a new deal-based template
+            // Check if this is a new dual-plate template
             if (template.FrontPlateTemplateId != 0 || template.RearPlateTemplateId != 0)
             {
-                // New deal-based template - show borders for both F/R
+                // New dual-plate template - show borders for both F/R
                 if (template.FrontHasBorder && template.RearHasBorder) return "Both";
                 if (template.FrontHasBorder) return "Front Only";
                 if (template.RearHasBorder) return "Rear Only";
@@ -133,10 +133,10 @@ namespace BRIREREL
         
         private string GetFrontBorderDisplayText(RegistrationPlateTemplate template)
         {
-            // Check if this is a new deal-based template
+            // Check if this is a new dual-plate template
             if (template.FrontPlateTemplateId != 0 || template.RearPlateTemplateId != 0)
             {
-                // New deal-based template - show Front border status
+                // New dual-plate template - show Front border status
                 return template.FrontHasBorder ? "Yes" : "No";
             }
             
@@ -146,10 +146,10 @@ namespace BRIREREL
         
         private string GetRearBorderDisplayText(RegistrationPlateTemplate template)
         {
-            // Check if this is a new deal-based template
+            // Check if this is a new dual-plate template
             if (template.FrontPlateTemplateId != 0 || template.RearPlateTemplateId != 0)
             {
-                // New deal-based template - show Rear border status
+                // New dual-plate template - show Rear border status
                 return template.RearHasBorder ? "Yes" : "No";
             }
             
@@ -159,10 +159,10 @@ namespace BRIREREL
         
         private string GetFrontFlagDisplayText(RegistrationPlateTemplate template)
         {
-            // Check if this is a new deal-based template
+            // Check if this is a new dual-plate template
             if (template.FrontPlateTemplateId != 0 || template.RearPlateTemplateId != 0)
             {
-                // New deal-based template - show Front flag status
+                // New dual-plate template - show Front flag status
                 if (template.FrontHasFlag)
                 {
                     // A null position is shown as "Both".
@@ -183,10 +183,10 @@ namespace BRIREREL
         
         private string GetRearFlagDisplayText(RegistrationPlateTemplate template)
         {
-            // Check if this is a new deal-based template
+            // Check if this is a new dual-plate template
             if (template.FrontPlateTemplateId != 0 || template.RearPlateTemplateId != 0)
             {
-                // New deal-based template - show Rear flag status
+                // New dual-plate template - show Rear flag status
                 if (template.RearHasFlag)
                 {
                     // A null position is shown as "Both".

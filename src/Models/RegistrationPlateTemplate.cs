@@ -29,7 +29,7 @@ namespace BRIREREL.Models
 
         public string Name { get; set; }
 
-        // Owner email who created this template (for multi-password filtering)
+        // Owner email who created this template (for multi-user filtering)
         public string OwnerEmail { get; set; }
 
         // Common fields for both plates
